@@ -69,7 +69,7 @@ internal static class Assets
 		return mesh;
 	}
 
-	internal static Texture2D LoadTexture(string file, bool linear)
+	internal static Texture2D LoadTexture(string file, bool linear = false)
 	{
 		// A headless server has no textures to show, so it gets null.
 		if (GUIManager.IsHeadless())

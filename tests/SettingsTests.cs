@@ -32,7 +32,7 @@ public class SettingsTests
                 UnityEngine.Color => "",
                 object other => other.ToString(),
             };
-            Assert.Contains(entry.Definition.Key + " = " + value, text);
+            Assert.Contains(entry.Key + " = " + value, text);
         }
     }
 
