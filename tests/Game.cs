@@ -37,6 +37,15 @@ public sealed class Game
         Host.Run(0.5f);
     }
 
+    /// <summary>Puts a fresh copy of an ObjectDB item, at a quality, into the local player's inventory.</summary>
+    public static ItemDrop.ItemData Give(string prefab, int quality = 1)
+    {
+        ItemDrop.ItemData item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_quality = quality;
+        Player.GetInventory().AddItem(item);
+        return item;
+    }
+
     /// <summary>Lays out a BepInEx folder with Jotunn, BelvoTec and its assets, and the named mod stand-ins.</summary>
     public static void Install(string root, params string[] mods)
     {
