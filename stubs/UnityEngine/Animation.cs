@@ -8,20 +8,14 @@ namespace UnityEngine
 {
     public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
     public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
-    public enum AnimatorUpdateMode { Normal, AnimatePhysics, UnscaledTime }
     public enum DurationUnit { Fixed, Normalized }
-    public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8 }
 
     public class Motion : Object { }
 
     public class AnimationClip : Motion
     {
         public float length { get; set; } = 1f;
-        public float frameRate { get; set; } = 60f;
         public bool isLooping { get; set; }
-        public bool legacy { get; set; }
-        public WrapMode wrapMode { get; set; }
-        public bool empty => length <= 0;
         public AnimationClip() { name = ""; }
         public AnimationClip(string name, float length, bool loop = false) { this.name = name; this.length = length; isLooping = loop; }
     }
@@ -124,7 +118,7 @@ namespace UnityEngine
     public struct AnimatorStateInfo
     {
         internal int m_FullPath, m_Name, m_Tag;
-        internal float m_NormalizedTime, m_Length, m_Speed, m_SpeedMultiplier;
+        internal float m_NormalizedTime, m_Length, m_Speed;
         internal bool m_Loop;
         public int fullPathHash => m_FullPath;
         public int nameHash => m_FullPath;
@@ -133,27 +127,21 @@ namespace UnityEngine
         public float normalizedTime => m_NormalizedTime;
         public float length => m_Length;
         public float speed => m_Speed;
-        public float speedMultiplier => m_SpeedMultiplier;
         public bool loop => m_Loop;
         public bool IsName(string name) { var h = Animator.StringToHash(name); return h == m_FullPath || h == m_Name; }
-        public bool IsTag(string tag) => Animator.StringToHash(tag) == m_Tag;
     }
 
     public struct AnimatorTransitionInfo
     {
-        internal int m_FullPath, m_Name, m_UserName;
+        internal int m_FullPath, m_Name;
         internal float m_NormalizedTime, m_Duration;
-        internal bool m_AnyState;
-        internal DurationUnit m_DurationUnit;
+                internal DurationUnit m_DurationUnit;
         public int fullPathHash => m_FullPath;
         public int nameHash => m_Name;
-        public int userNameHash => m_UserName;
         public float normalizedTime => m_NormalizedTime;
         public float duration => m_Duration;
         public DurationUnit durationUnit => m_DurationUnit;
-        public bool anyState => m_AnyState;
         public bool IsName(string name) => Animator.StringToHash(name) == m_Name;
-        public bool IsUserName(string name) => Animator.StringToHash(name) == m_UserName;
     }
 
     public struct AnimatorClipInfo
@@ -162,10 +150,6 @@ namespace UnityEngine
         public AnimationClip clip => m_Clip;
         public float weight => m_Weight;
     }
-
-    public enum HumanBodyBones { Hips, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck, Head, LeftShoulder, RightShoulder, LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand, RightHand, UpperChest = 54 }
-
-    public class Avatar : Object { public bool isHuman, isValid = true; }
 
     public class Animator : Behaviour
     {
@@ -184,10 +168,7 @@ namespace UnityEngine
         Dictionary<int, bool> m_bools = new();
         public float speed = 1f;
         public AnimatorCullingMode cullingMode;
-        public AnimatorUpdateMode updateMode;
-        public bool applyRootMotion, fireEvents = true, logWarnings = true, keepAnimatorStateOnDisable, stabilizeFeet;
-        public Avatar avatar;
-        public Dictionary<HumanBodyBones, Transform> m_bones = new();
+        public bool logWarnings = true;
 
         public Animator() { s_all.Add(this); }
         internal override void InitCopy(Component source, GameObject go) { base.InitCopy(source, go); s_all.Add(this); }
@@ -196,7 +177,6 @@ namespace UnityEngine
             var src = m_state; var f = m_floats; var i = m_ints; var b = m_bools;
             m_floats = new(f); m_ints = new(i); m_bools = new(b);
             m_state = Array.ConvertAll(src, l => new LayerState { current = l.current, next = l.next, time = l.time, nextTime = l.nextTime, elapsed = l.elapsed, duration = l.duration, weight = l.weight });
-            m_bones = m_bones.ToDictionary(kv => kv.Key, kv => (Transform)remap(kv.Value));
         }
 
         public static int StringToHash(string name)
@@ -229,15 +209,8 @@ namespace UnityEngine
                 m_state = layers.Select(l => new LayerState { current = l.states.FirstOrDefault(), weight = l.defaultWeight }).ToArray();
             }
         }
-        public bool hasBoundPlayables => m_controller;
-        public bool isInitialized => m_controller;
-        public bool isHuman => avatar && avatar.isHuman;
-        public float humanScale => 1f;
         public int layerCount => m_state.Length;
         public AnimatorControllerParameter[] parameters => m_controller ? m_controller.Parameters.ToArray() : Array.Empty<AnimatorControllerParameter>();
-        public int parameterCount => parameters.Length;
-        public AnimatorControllerParameter GetParameter(int index) => parameters[index];
-        public Transform GetBoneTransform(HumanBodyBones humanBoneId) => m_bones.TryGetValue(humanBoneId, out var t) ? t : null;
 
         bool Known(int id, AnimatorControllerParameterType type)
         {
@@ -263,11 +236,8 @@ namespace UnityEngine
         public void SetTrigger(int id) { if (Known(id, AnimatorControllerParameterType.Trigger)) m_bools[id] = true; }
         public void ResetTrigger(string name) => ResetTrigger(StringToHash(name));
         public void ResetTrigger(int id) { if (m_bools.ContainsKey(id)) m_bools[id] = false; }
-        public bool IsParameterControlledByCurve(string name) => false;
 
         public int GetLayerIndex(string layerName) => m_controller ? m_controller.Layers.FindIndex(l => l.name == layerName) : -1;
-        public string GetLayerName(int layerIndex) => m_controller.Layers[layerIndex].name;
-        public float GetLayerWeight(int layerIndex) => layerIndex == 0 ? 1f : m_state[layerIndex].weight;
         public void SetLayerWeight(int layerIndex, float weight) { if (layerIndex >= 0 && layerIndex < m_state.Length) m_state[layerIndex].weight = weight; }
 
         RuntimeAnimatorController.State Find(int layer, int hash) =>
@@ -334,7 +304,6 @@ namespace UnityEngine
             return new AnimatorStateInfo
             {
                 m_FullPath = s.fullPathHash, m_Name = s.shortNameHash, m_Tag = StringToHash(s.tag ?? ""), m_NormalizedTime = time,
-                m_Length = clip ? clip.length / Math.Max(1e-4f, Math.Abs(s.speed * speed)) : 1f, m_Speed = s.speed, m_SpeedMultiplier = 1f, m_Loop = clip && clip.isLooping,
             };
         }
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => layerIndex >= 0 && layerIndex < m_state.Length ? Info(m_state[layerIndex].current, m_state[layerIndex].time) : default;
@@ -352,12 +321,6 @@ namespace UnityEngine
             var st = m_state[layerIndex]; return Clips(st.current, st.next is null ? 1f : 1f - st.elapsed / st.duration);
         }
         public AnimatorClipInfo[] GetNextAnimatorClipInfo(int layerIndex) => IsInTransition(layerIndex) ? Clips(m_state[layerIndex].next, m_state[layerIndex].elapsed / m_state[layerIndex].duration) : Array.Empty<AnimatorClipInfo>();
-        public int GetCurrentAnimatorClipInfoCount(int layerIndex) => GetCurrentAnimatorClipInfo(layerIndex).Length;
-        public int GetNextAnimatorClipInfoCount(int layerIndex) => GetNextAnimatorClipInfo(layerIndex).Length;
-
-        public void Rebind() => runtimeAnimatorController = m_controller;
-        public void WriteDefaultValues() { }
-        public void StopPlayback() { }
 
         // Advances every layer: state times, transitions, trigger-entered states and exits.
         public void Update(float deltaTime)
@@ -394,26 +357,5 @@ namespace UnityEngine
                 if (a.isActiveAndEnabled) a.Update(deltaTime);
             }
         }
-    }
-
-    public class Animation : Behaviour
-    {
-        readonly Dictionary<string, AnimationClip> m_clips = new();
-        public AnimationClip clip;
-        public bool playAutomatically = true;
-        public WrapMode wrapMode;
-        string m_playing; float m_until;
-        public void AddClip(AnimationClip clip, string newName) => m_clips[newName] = clip;
-        public AnimationClip GetClip(string name) => m_clips.TryGetValue(name, out var c) ? c : null;
-        public bool Play() => clip && Play(clip.name);
-        public bool Play(string animation)
-        {
-            var c = GetClip(animation) ?? (clip && clip.name == animation ? clip : null);
-            if (!c) return false;
-            m_playing = animation; m_until = Time.time + c.length; return true;
-        }
-        public void Stop() => m_playing = null;
-        public bool isPlaying => m_playing is not null && Time.time < m_until;
-        public bool IsPlaying(string name) => m_playing == name && isPlaying;
     }
 }

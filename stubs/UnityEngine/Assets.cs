@@ -27,20 +27,12 @@ namespace UnityEngine
             s_loaded.Add(b);
             return b;
         }
-        public static AssetBundle LoadFromMemory(byte[] binary) => binary is null || binary.Length == 0 ? null : new AssetBundle { name = "memory" };
-        public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => s_loaded.FindAll(b => b);
 
         public bool Contains(string name) => m_assets.ContainsKey(name);
-        public string[] GetAllAssetNames() => new List<string>(m_assets.Keys).ToArray();
         public Object LoadAsset(string name) => m_assets.TryGetValue(name, out var o) ? o : null;
         public Object LoadAsset(string name, Type type) => LoadAsset(name) is { } o && type.IsInstanceOfType(o) ? o : null;
         public T LoadAsset<T>(string name) where T : Object => LoadAsset(name, typeof(T)) as T;
         public T[] LoadAllAssets<T>() where T : Object { var l = new List<T>(); foreach (var o in m_assets.Values) if (o is T t) l.Add(t); return l.ToArray(); }
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            if (unloadAllLoadedObjects) foreach (var o in m_assets.Values) DestroyImmediate(o);
-            s_loaded.Remove(this); m_destroyed = true;
-        }
     }
 
     public static class Resources
@@ -56,8 +48,5 @@ namespace UnityEngine
             }
             return l.ToArray();
         }
-        public static T Load<T>(string path) where T : Object => null;
-        public static Object Load(string path) => null;
-        public static void UnloadUnusedAssets() { }
     }
 }

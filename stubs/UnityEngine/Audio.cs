@@ -3,8 +3,6 @@ using System;
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
-    public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
 
     public class AudioClip : Object
     {
@@ -13,10 +11,6 @@ namespace UnityEngine
         public int channels { get; private set; } = 1;
         public int frequency { get; private set; } = 44100;
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
-        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
-        public bool preloadAudioData => true;
-        public bool LoadAudioData() => true;
-        public bool UnloadAudioData() => true;
 
         public delegate void PCMReaderCallback(float[] data);
         public delegate void PCMSetPositionCallback(int position);
@@ -51,27 +45,21 @@ namespace UnityEngine
     public class AudioSource : Behaviour
     {
         public AudioClip clip;
-        public float volume = 1f, pitch = 1f, spatialBlend, minDistance = 1f, maxDistance = 500f, dopplerLevel = 1f, spread, reverbZoneMix = 1f, panStereo;
-        public bool loop, mute, playOnAwake = true, bypassEffects, bypassListenerEffects, bypassReverbZones, ignoreListenerPause, ignoreListenerVolume, spatialize;
-        public int priority = 128;
-        public AudioRolloffMode rolloffMode;
+        public float volume = 1f, pitch = 1f, spatialBlend, minDistance = 1f, maxDistance = 500f;
+        public bool loop, mute, playOnAwake = true;
         public Audio.AudioMixerGroup outputAudioMixerGroup;
-        bool m_playing, m_paused;
-        float m_start, m_oneShotUntil = float.NegativeInfinity, m_pausedAt;
+        bool m_playing;
+        float m_start, m_oneShotUntil = float.NegativeInfinity;
         public AudioClip lastOneShot { get; private set; }
 
         float Seconds(AudioClip c) => c ? c.length / Math.Max(0.01f, Math.Abs(pitch)) : 0f;
-        public bool isPlaying => !m_paused && isActiveAndEnabled && ((m_playing && clip && (loop || Time.time - m_start < Seconds(clip))) || Time.time < m_oneShotUntil);
+        public bool isPlaying => isActiveAndEnabled && ((m_playing && clip && (loop || Time.time - m_start < Seconds(clip))) || Time.time < m_oneShotUntil);
         public float time
         {
             get => m_playing && clip ? (loop ? (Time.time - m_start) * pitch % Math.Max(1e-4f, clip.length) : Math.Min(clip.length, (Time.time - m_start) * pitch)) : 0f;
             set => m_start = Time.time - value / Math.Max(0.01f, pitch);
         }
-        public int timeSamples { get => clip ? (int)(time * clip.frequency) : 0; set => time = clip ? (float)value / clip.frequency : 0; }
-        public void Play() { if (!isActiveAndEnabled) return; m_playing = clip; m_paused = false; m_start = Time.time; }
-        public void Play(ulong delay) => Play();
-        public void PlayDelayed(float delay) { Play(); m_start += delay; }
-        public void PlayScheduled(double time) => Play();
+        public void Play() { if (!isActiveAndEnabled) return; m_playing = clip; m_start = Time.time; }
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
@@ -79,46 +67,16 @@ namespace UnityEngine
             lastOneShot = clip;
             m_oneShotUntil = Math.Max(m_oneShotUntil, Time.time + Seconds(clip));
         }
-        public void Stop() { m_playing = false; m_paused = false; m_oneShotUntil = float.NegativeInfinity; }
-        public void Pause() { if (m_playing) { m_paused = true; m_pausedAt = Time.time; } }
-        public void UnPause() { if (m_paused) { m_paused = false; m_start += Time.time - m_pausedAt; } }
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume = 1f)
-        {
-            var go = new GameObject("One shot audio"); go.transform.position = position;
-            var s = go.AddComponent<AudioSource>(); s.clip = clip; s.volume = volume; s.spatialBlend = 1f; s.Play();
-            Object.Destroy(go, clip ? clip.length : 0f);
-        }
+        public void Stop() { m_playing = false; m_oneShotUntil = float.NegativeInfinity; }
         internal override void Activated() { if (playOnAwake && clip && !m_playing) Play(); }
         internal override void Deactivated() => Stop();
-        public void GetOutputData(float[] samples, int channel) => Array.Clear(samples);
-        public void GetSpectrumData(float[] samples, int channel, FFTWindow window) => Array.Clear(samples);
     }
-
-    public enum FFTWindow { Rectangular, Triangle, Hamming, Hanning, Blackman, BlackmanHarris }
-
-    public class AudioListener : Behaviour
-    {
-        public static float volume { get; set; } = 1f;
-        public static bool pause { get; set; }
-    }
-
-    public class AudioReverbZone : Behaviour { public float minDistance = 10f, maxDistance = 15f; }
 }
 
 namespace UnityEngine.Audio
 {
-    public class AudioMixer : Object
-    {
-        readonly System.Collections.Generic.Dictionary<string, float> m_floats = new();
-        public AudioMixerGroup outputAudioMixerGroup;
-        public bool SetFloat(string name, float value) { m_floats[name] = value; return true; }
-        public bool GetFloat(string name, out float value) => m_floats.TryGetValue(name, out value);
-        public AudioMixerGroup[] FindMatchingGroups(string subPath) => System.Array.Empty<AudioMixerGroup>();
-    }
-
     public class AudioMixerGroup : Object
     {
-        public AudioMixer audioMixer { get; set; }
         public AudioMixerGroup() { }
         public AudioMixerGroup(string name) { this.name = name; }
     }

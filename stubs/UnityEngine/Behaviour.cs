@@ -1,4 +1,4 @@
-// Stand-in for Unity's Behaviour and MonoBehaviour: enabled, messages found by name (Awake, OnEnable, Start, Update...), coroutines and Invoke.
+// Stand-in for Unity's Behaviour and MonoBehaviour: enabled, messages found by name (Awake, OnEnable, Start, Update...) and coroutines.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -41,7 +41,7 @@ namespace UnityEngine
         internal void Sleep(bool deactivated)
         {
             if (m_onEnabled) { m_onEnabled = false; if (this is MonoBehaviour b) Messages.Send(b, "OnDisable"); else Deactivated(); }
-            if (deactivated && this is MonoBehaviour mb) { mb.StopAllCoroutines(); mb.CancelInvoke(); }
+            if (deactivated && this is MonoBehaviour mb) mb.StopAllCoroutines();
         }
     }
 
@@ -49,13 +49,11 @@ namespace UnityEngine
     {
         internal bool m_started;
         internal List<Coroutine> m_coroutines = new();
-        internal List<Host.Invocation> m_invokes = new();
-        public bool useGUILayout = true;
 
         internal override void InitCopy(Component source, GameObject go)
         {
             base.InitCopy(source, go);
-            m_started = false; m_coroutines = new(); m_invokes = new(); useGUILayout = true;
+            m_started = false; m_coroutines = new();
             Host.Register(this);
         }
 
@@ -73,31 +71,8 @@ namespace UnityEngine
             if (c.done) m_coroutines.Remove(c);
             return c;
         }
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
-        public Coroutine StartCoroutine(string methodName, object value)
-        {
-            var m = Messages.Find(GetType(), methodName, value is null ? 0 : 1);
-            return m?.Invoke(this, value is null ? null : new[] { value }) is IEnumerator e ? StartCoroutine(e) : null;
-        }
         public void StopCoroutine(Coroutine routine) { if (routine is null) return; routine.done = true; m_coroutines.Remove(routine); }
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (var c in m_coroutines.ToArray()) if (c.root == routine) StopCoroutine(c);
-        }
-        public void StopCoroutine(string methodName)
-        {
-            foreach (var c in m_coroutines.ToArray()) if (c.root.GetType().Name.Contains("<" + methodName + ">")) StopCoroutine(c);
-        }
         public void StopAllCoroutines() { foreach (var c in m_coroutines) c.done = true; m_coroutines.Clear(); }
-
-        public void Invoke(string methodName, float time) => m_invokes.Add(new Host.Invocation { method = methodName, due = Time.time + time, repeat = -1 });
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => m_invokes.Add(new Host.Invocation { method = methodName, due = Time.time + time, repeat = repeatRate });
-        public void CancelInvoke() => m_invokes.Clear();
-        public void CancelInvoke(string methodName) => m_invokes.RemoveAll(i => i.method == methodName);
-        public bool IsInvoking() => m_invokes.Count > 0;
-        public bool IsInvoking(string methodName) => m_invokes.Exists(i => i.method == methodName);
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     // Finds and calls a script's message methods by name (public or not, declared on the type or a base type).
@@ -145,9 +120,6 @@ namespace UnityEngine
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; root = routine; stack.Push(routine); }
 
-        internal bool WaitsForEndOfFrame => waiting is WaitForEndOfFrame;
-        internal bool WaitsForFixedUpdate => waiting is WaitForFixedUpdate;
-
         internal bool Ready()
         {
             switch (waiting)
@@ -181,33 +153,5 @@ namespace UnityEngine
     {
         internal float m_Seconds;
         public WaitForSeconds(float seconds) { m_Seconds = seconds; }
-    }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
-    }
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        public float waitTime;
-        float until = -1;
-        public WaitForSecondsRealtime(float time) { waitTime = time; }
-        public override bool keepWaiting { get { if (until < 0) until = Time.realtimeSinceStartup + waitTime; if (Time.realtimeSinceStartup < until) return true; until = -1; return false; } }
-    }
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => !predicate();
-    }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => predicate();
     }
 }

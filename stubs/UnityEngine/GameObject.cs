@@ -4,8 +4,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
-
     public sealed class GameObject : Object
     {
         internal static readonly List<GameObject> s_all = new();
@@ -42,7 +40,6 @@ namespace UnityEngine
                 return true;
             }
         }
-        public bool isStatic { get; set; }
 
         public void SetActive(bool value)
         {
@@ -166,18 +163,6 @@ namespace UnityEngine
 
         public bool CompareTag(string tag) => this.tag == tag;
 
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            foreach (var c in m_components.ToArray()) if (c is MonoBehaviour mb) Messages.Send(mb, methodName, value);
-        }
-        public void SendMessage(string methodName, SendMessageOptions options) => SendMessage(methodName, null, options);
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            if (!activeInHierarchy) return;
-            SendMessage(methodName, parameter, options);
-            foreach (var ch in m_transform.m_children.ToArray()) ch.m_gameObject.BroadcastMessage(methodName, parameter, options);
-        }
-
         public static GameObject Find(string name)
         {
             foreach (var go in s_all)
@@ -189,21 +174,6 @@ namespace UnityEngine
             var parts = path.TrimStart('/').Split('/');
             for (int i = parts.Length - 1; i >= 0; i--, t = t.m_parent) if (t is null || t.name != parts[i]) return false;
             return !path.StartsWith("/") || t is null;
-        }
-        public static GameObject[] FindGameObjectsWithTag(string tag) => s_all.FindAll(g => g.activeInHierarchy && g.tag == tag).ToArray();
-        public static GameObject FindWithTag(string tag) => s_all.Find(g => g.activeInHierarchy && g.tag == tag);
-        public static GameObject CreatePrimitive(PrimitiveType type)
-        {
-            var go = new GameObject(type.ToString());
-            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString() };
-            go.AddComponent<MeshRenderer>();
-            switch (type)
-            {
-                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
-                case PrimitiveType.Capsule: go.AddComponent<CapsuleCollider>(); break;
-                default: go.AddComponent<BoxCollider>(); break;
-            }
-            return go;
         }
 
         internal override void DestroyNow()
@@ -225,8 +195,6 @@ namespace UnityEngine
         }
         static void Gather(GameObject go, List<GameObject> all) { all.Add(go); foreach (var ch in go.m_transform.m_children) Gather(ch.m_gameObject, all); }
     }
-
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
     public class Component : Object
     {
@@ -262,8 +230,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>(bool includeInactive) => m_gameObject.GetComponentInParent<T>(includeInactive);
         public Component GetComponentInParent(Type type, bool includeInactive = false) => m_gameObject.GetComponentInParent(type, includeInactive);
         public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_gameObject.GetComponentsInParent<T>(includeInactive);
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => m_gameObject.SendMessage(methodName, value, options);
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => m_gameObject.BroadcastMessage(methodName, parameter, options);
 
         internal override void DestroyNow()
         {

@@ -1,13 +1,11 @@
 // Stand-in for Unity's player loop, Time and Input: the host drives frames (Start, FixedUpdate, Update, coroutines, LateUpdate, end-of-frame Destroy) and presses keys.
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 
 namespace UnityEngine
 {
     public static class Host
     {
-        internal sealed class Invocation { public string method; public float due, repeat; }
 
         static readonly List<MonoBehaviour> s_behaviours = new();
         static readonly List<(Object obj, float due)> s_destroys = new();
@@ -23,21 +21,17 @@ namespace UnityEngine
 
         public static void Frame(float deltaTime = 0.02f)
         {
-            Time.deltaTime = Time.unscaledDeltaTime = Time.fixedDeltaTime = deltaTime;
-            Time.time += deltaTime; Time.unscaledTime += deltaTime; Time.fixedTime = Time.time; Time.timeSinceLevelLoad += deltaTime;
+            Time.deltaTime = Time.fixedDeltaTime = deltaTime;
             Time.frameCount++;
             Input.NextFrame();
             var all = s_behaviours.ToArray();
             foreach (var b in all)
                 if (!b.m_started && b.isActiveAndEnabled) { b.m_started = true; Messages.Send(b, "Start"); }
-            Call(all, "FixedUpdate", true);
-            Coroutines(all, 1);
-            Call(all, "Update", false);
-            Invokes(all);
-            Coroutines(all, 0);
+            Call(all, "FixedUpdate");
+            Call(all, "Update");
+            Coroutines(all);
             Animator.UpdateAll(deltaTime);
-            Call(all, "LateUpdate", false);
-            Coroutines(all, 2);
+            Call(all, "LateUpdate");
             EndOfFrame();
         }
 
@@ -54,14 +48,13 @@ namespace UnityEngine
             s_destroys.Clear();
         }
 
-        static void Call(MonoBehaviour[] all, string message, bool fixedStep)
+        static void Call(MonoBehaviour[] all, string message)
         {
             foreach (var b in all)
                 if (b.m_started && b.isActiveAndEnabled && Messages.Has(b, message)) Messages.Send(b, message);
         }
 
-        // kind 0: after Update (null, WaitForSeconds, nested, other coroutines), 1: WaitForFixedUpdate, 2: WaitForEndOfFrame.
-        static void Coroutines(MonoBehaviour[] all, int kind)
+        static void Coroutines(MonoBehaviour[] all)
         {
             foreach (var b in all)
             {
@@ -69,24 +62,9 @@ namespace UnityEngine
                 foreach (var c in b.m_coroutines.ToArray())
                 {
                     if (c.done || b.m_destroyed || !b.m_gameObject.activeInHierarchy) continue;
-                    var k = c.WaitsForFixedUpdate ? 1 : c.WaitsForEndOfFrame ? 2 : 0;
-                    if (k != kind || !c.Ready()) continue;
+                    if (!c.Ready()) continue;
                     c.Step();
                     if (c.done) b.m_coroutines.Remove(c);
-                }
-            }
-        }
-
-        static void Invokes(MonoBehaviour[] all)
-        {
-            foreach (var b in all)
-            {
-                if (b.m_invokes.Count == 0 || b.m_destroyed || !b.m_gameObject.activeInHierarchy) continue;
-                foreach (var i in b.m_invokes.ToArray())
-                {
-                    if (Time.time < i.due) continue;
-                    if (i.repeat > 0) i.due += i.repeat; else b.m_invokes.Remove(i);
-                    Messages.Send(b, i.method);
                 }
             }
         }
@@ -105,31 +83,17 @@ namespace UnityEngine
 
     public static class Time
     {
-        static readonly Stopwatch s_clock = Stopwatch.StartNew();
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; } = 0.02f;
-        public static float unscaledTime { get; internal set; }
-        public static float unscaledDeltaTime { get; internal set; } = 0.02f;
         public static float fixedTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
-        public static float timeSinceLevelLoad { get; internal set; }
-        public static float smoothDeltaTime => deltaTime;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
-        public static double timeAsDouble => time;
     }
 
     public static class Input
     {
         static readonly HashSet<KeyCode> s_held = new(), s_pending = new(), s_down = new(), s_up = new();
         static readonly HashSet<KeyCode> s_changed = new();
-        public static Vector3 mousePosition { get; set; }
-        public static Vector2 mouseScrollDelta { get; set; }
-        public static bool anyKey => s_held.Count > 0;
-        public static bool anyKeyDown => s_down.Count > 0;
-        public static string inputString => "";
 
         internal static void Set(KeyCode key, bool down) { if (down) s_pending.Add(key); else s_pending.Remove(key); s_changed.Add(key); }
 
@@ -148,17 +112,6 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
-        public static bool GetKey(string name) => Enum.TryParse<KeyCode>(name, true, out var k) && GetKey(k);
-        public static bool GetKeyDown(string name) => Enum.TryParse<KeyCode>(name, true, out var k) && GetKeyDown(k);
-        public static bool GetKeyUp(string name) => Enum.TryParse<KeyCode>(name, true, out var k) && GetKeyUp(k);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static float GetAxis(string axisName) => 0f;
-        public static float GetAxisRaw(string axisName) => 0f;
-        public static bool GetButton(string buttonName) => false;
-        public static bool GetButtonDown(string buttonName) => false;
-        public static bool GetButtonUp(string buttonName) => false;
     }
 
     public enum KeyCode

@@ -11,12 +11,7 @@ namespace UnityEngine
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, DXT1 = 10, DXT5 = 12, BGRA32 = 14, RGBAHalf = 17, RGBAFloat = 20, BC7 = 25 }
     public enum LightType { Spot, Directional, Point, Area, Rectangle = 3, Disc }
     public enum LightShadows { None, Hard, Soft }
-    public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
-    public enum MotionVectorGenerationMode { Camera, Object, ForceNoMotion }
     public enum SkinQuality { Auto, Bone1, Bone2, Bone4 = 4 }
-    public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
-    public enum LineAlignment { View, TransformZ, Local = 1 }
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Color = 2, Depth = 3, Nothing = 4 }
 
     public class Shader : Object
     {
@@ -31,8 +26,6 @@ namespace UnityEngine
         static readonly (string, ShaderPropertyType, object)[] s_sprite = { ("_MainTex", ShaderPropertyType.Texture, null), ("_Color", ShaderPropertyType.Color, Color.white) };
         internal readonly List<(string name, ShaderPropertyType type, object value)> m_properties = new();
         public int renderQueue = 2000;
-        public int maximumLOD = 600;
-        public bool isSupported => true;
 
         // A shader with the named properties and their default values (Color, float, Vector4 or null for textures).
         public Shader(string name, params (string, ShaderPropertyType, object)[] properties) { this.name = name; m_properties.AddRange(properties); }
@@ -45,17 +38,13 @@ namespace UnityEngine
                 { renderQueue = name.Contains("Particle") || name.Contains("Sprite") ? 3000 : 2000 };
             return s;
         }
-        public static int PropertyToID(string name) => name.GetHashCode();
         public int GetPropertyCount() => m_properties.Count;
         public string GetPropertyName(int index) => m_properties[index].name;
         public ShaderPropertyType GetPropertyType(int index) => m_properties[index].type;
-        public int FindPropertyIndex(string propertyName) => m_properties.FindIndex(p => p.name == propertyName);
         internal bool Has(string n) => m_properties.Exists(p => p.name == n);
         internal object Default(string n) => m_properties.Find(p => p.name == n).value;
         public static void EnableKeyword(string keyword) { }
         public static void DisableKeyword(string keyword) { }
-        public static void SetGlobalFloat(string name, float value) { }
-        public static void SetGlobalColor(string name, Color value) { }
     }
 
     public class Material : Object
@@ -81,47 +70,34 @@ namespace UnityEngine
         public Shader shader { get => m_shader; set => m_shader = value; }
         public int renderQueue { get => m_renderQueue >= 0 ? m_renderQueue : m_shader?.renderQueue ?? 2000; set => m_renderQueue = value; }
         public string[] shaderKeywords { get => m_keywords.ToArray(); set => m_keywords = new HashSet<string>(value ?? Array.Empty<string>()); }
-        public bool enableInstancing { get; set; }
-        public bool doubleSidedGI { get; set; }
-        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
         public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
 
         public bool HasProperty(string name) => (m_shader?.Has(name) ?? false) || m_colors.ContainsKey(name) || m_floats.ContainsKey(name) || m_vectors.ContainsKey(name) || m_textures.ContainsKey(name);
-        public bool HasProperty(int nameID) => false;
         public void SetColor(string name, Color value) => m_colors[name] = value;
         public Color GetColor(string name) => m_colors.TryGetValue(name, out var c) ? c : m_vectors.TryGetValue(name, out var v) ? (Color)v : m_shader?.Default(name) is Color d ? d : default;
-        public bool HasColor(string name) => m_colors.ContainsKey(name);
         public void SetFloat(string name, float value) => m_floats[name] = value;
         public float GetFloat(string name) => m_floats.TryGetValue(name, out var f) ? f : m_shader?.Default(name) is float d ? d : 0f;
-        public bool HasFloat(string name) => m_floats.ContainsKey(name);
         public void SetInt(string name, int value) => m_floats[name] = value;
         public int GetInt(string name) => (int)GetFloat(name);
         public void SetInteger(string name, int value) => SetInt(name, value);
         public int GetInteger(string name) => GetInt(name);
-        public void SetVector(string name, Vector4 value) => m_vectors[name] = value;
         public Vector4 GetVector(string name) => m_vectors.TryGetValue(name, out var v) ? v : m_colors.TryGetValue(name, out var c) ? (Vector4)c : default;
         public void SetTexture(string name, Texture value) => m_textures[name] = value;
         public Texture GetTexture(string name) => m_textures.TryGetValue(name, out var t) ? t : null;
-        public bool HasTexture(string name) => m_textures.ContainsKey(name);
-        public string[] GetTexturePropertyNames() => m_textures.Keys.ToArray();
         public void SetTextureScale(string name, Vector2 value) => m_st[name] = (value, GetTextureOffset(name));
         public Vector2 GetTextureScale(string name) => m_st.TryGetValue(name, out var st) ? st.scale : Vector2.one;
         public void SetTextureOffset(string name, Vector2 value) => m_st[name] = (GetTextureScale(name), value);
         public Vector2 GetTextureOffset(string name) => m_st.TryGetValue(name, out var st) ? st.offset : Vector2.zero;
         public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
         public void CopyPropertiesFromMaterial(Material mat)
         {
             m_colors = new(mat.m_colors); m_floats = new(mat.m_floats); m_vectors = new(mat.m_vectors);
             m_textures = new(mat.m_textures); m_st = new(mat.m_st); m_keywords = new(mat.m_keywords);
         }
     }
-
-    [Flags] public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4, AnyEmissive = 3 }
 
     public class Texture : Object
     {
@@ -130,15 +106,12 @@ namespace UnityEngine
         public virtual int height { get => m_height; set => m_height = value; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
-        public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
         public int mipmapCount { get; internal set; } = 1;
     }
 
     public class Texture2D : Texture
     {
         internal Color[] m_pixels;
-        static Texture2D s_white, s_black;
         public TextureFormat format { get; private set; }
         public bool isReadable { get; internal set; } = true;
         internal bool m_linear;
@@ -150,33 +123,19 @@ namespace UnityEngine
             m_width = width; m_height = height; format = textureFormat; m_linear = linear;
             mipmapCount = mipChain ? 1 + (int)Math.Floor(Math.Log2(Math.Max(1, Math.Max(width, height)))) : 1;
             m_pixels = new Color[width * height];
-            Array.Fill(m_pixels, new Color(0.8039216f, 0.8039216f, 0.8039216f, 0.8039216f));
         }
         internal override Object CloneAsset() { var t = (Texture2D)base.CloneAsset(); t.m_pixels = (Color[])m_pixels?.Clone(); return t; }
 
-        public static Texture2D whiteTexture => s_white ??= Filled(Color.white, "UnityWhite");
-        public static Texture2D blackTexture => s_black ??= Filled(Color.black, "UnityBlack");
-        static Texture2D Filled(Color c, string n) { var t = new Texture2D(4, 4) { name = n }; Array.Fill(t.m_pixels, c); return t; }
+        static Texture2D s_white;
+        public static Texture2D whiteTexture { get { if (s_white is null) { s_white = new Texture2D(4, 4) { name = "UnityWhite" }; Array.Fill(s_white.m_pixels, Color.white); } return s_white; } }
 
         void CheckReadable() { if (!isReadable) throw new UnityException($"Texture '{name}' is not readable, the texture memory can not be accessed from scripts."); }
-        public Color GetPixel(int x, int y) { CheckReadable(); return m_pixels[Math.Clamp(y, 0, m_height - 1) * m_width + Math.Clamp(x, 0, m_width - 1)]; }
-        public Color GetPixelBilinear(float u, float v) => GetPixel((int)(u * m_width), (int)(v * m_height));
-        public void SetPixel(int x, int y, Color color) { CheckReadable(); if (x >= 0 && y >= 0 && x < m_width && y < m_height) m_pixels[y * m_width + x] = color; }
-        public Color[] GetPixels() { CheckReadable(); return (Color[])m_pixels.Clone(); }
-        public Color[] GetPixels(int miplevel) => GetPixels();
         public Color32[] GetPixels32() { CheckReadable(); return Array.ConvertAll(m_pixels, c => (Color32)c); }
-        public Color32[] GetPixels32(int miplevel) => GetPixels32();
-        public void SetPixels(Color[] colors) { CheckReadable(); if (colors.Length < m_pixels.Length) throw new ArgumentException("Array size must be at least width*height"); Array.Copy(colors, m_pixels, m_pixels.Length); }
-        public void SetPixels(Color[] colors, int miplevel) => SetPixels(colors);
         public void SetPixels32(Color32[] colors) { CheckReadable(); if (colors.Length < m_pixels.Length) throw new ArgumentException("Array size must be at least width*height"); for (int i = 0; i < m_pixels.Length; i++) m_pixels[i] = colors[i]; }
-        public void SetPixels32(Color32[] colors, int miplevel) => SetPixels32(colors);
         public void Apply() => Apply(true, false);
         public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { CheckReadable(); if (makeNoLongerReadable) isReadable = false; }
         public bool Reinitialize(int width, int height) { m_width = width; m_height = height; m_pixels = new Color[width * height]; return true; }
-        public bool Resize(int width, int height) => Reinitialize(width, height);
-        public byte[] EncodeToPNG() => ImageConversion.EncodeToPNG(this);
-        public bool LoadImage(byte[] data, bool markNonReadable = false) => ImageConversion.LoadImage(this, data, markNonReadable);
     }
 
     public class UnityException : Exception { public UnityException(string message) : base(message) { } }
@@ -200,19 +159,6 @@ namespace UnityEngine
             if (markNonReadable) tex.isReadable = false;
             return true;
         }
-        public static byte[] EncodeToPNG(Texture2D tex)
-        {
-            var d = new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 13, (byte)'I', (byte)'H', (byte)'D', (byte)'R', 0, 0, 0, 0, 0, 0, 0, 0, 8, 6, 0, 0, 0 };
-            d[16] = (byte)(tex.width >> 24); d[17] = (byte)(tex.width >> 16); d[18] = (byte)(tex.width >> 8); d[19] = (byte)tex.width;
-            d[20] = (byte)(tex.height >> 24); d[21] = (byte)(tex.height >> 16); d[22] = (byte)(tex.height >> 8); d[23] = (byte)tex.height;
-            return d;
-        }
-    }
-
-    public class RenderTexture : Texture
-    {
-        public RenderTexture(int width, int height, int depth) { m_width = width; m_height = height; }
-        public static RenderTexture active { get; set; }
     }
 
     public class Sprite : Object
@@ -265,11 +211,7 @@ namespace UnityEngine
         public int vertexCount => m_vertices.Length;
         public Vector3[] vertices { get { CheckReadable(); return Copy(m_vertices); } set { CheckReadable(); m_vertices = Copy(value); } }
         public Vector3[] normals { get { CheckReadable(); return Copy(m_normals); } set { CheckReadable(); m_normals = Copy(value); } }
-        public Vector4[] tangents { get { CheckReadable(); return Copy(m_tangents); } set { CheckReadable(); m_tangents = Copy(value); } }
         public Vector2[] uv { get { CheckReadable(); return Copy(m_uv); } set { CheckReadable(); m_uv = Copy(value); } }
-        public Vector2[] uv2 { get { CheckReadable(); return Copy(m_uv2); } set { CheckReadable(); m_uv2 = Copy(value); } }
-        public Color[] colors { get { CheckReadable(); return Copy(m_colors); } set { CheckReadable(); m_colors = Copy(value); } }
-        public Color32[] colors32 { get => Array.ConvertAll(colors, c => (Color32)c); set => colors = Array.ConvertAll(value ?? Array.Empty<Color32>(), c => (Color)c); }
         public BoneWeight[] boneWeights { get => Copy(m_boneWeights); set => m_boneWeights = Copy(value); }
         public Matrix4x4[] bindposes { get => Copy(m_bindposes); set => m_bindposes = Copy(value); }
         public int subMeshCount
@@ -289,7 +231,6 @@ namespace UnityEngine
             foreach (var i in t) if (i < 0 || i >= m_vertices.Length) throw new ArgumentException("Failed setting triangles. Some indices are referencing out of bounds vertices.");
         }
         public int[] GetTriangles(int submesh) { CheckReadable(); return Copy(m_submeshes[submesh]); }
-        public int[] GetIndices(int submesh) => GetTriangles(submesh);
         public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true);
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds)
         {
@@ -298,14 +239,6 @@ namespace UnityEngine
             CheckIndices(triangles); m_submeshes[submesh] = Copy(triangles);
             if (calculateBounds) RecalculateBounds();
         }
-        public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh);
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetTriangles(indices, submesh);
-        public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
-        public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
-        public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) uv = uvs.ToArray(); else uv2 = uvs.ToArray(); }
-        public void SetColors(List<Color> inColors) => colors = inColors.ToArray();
-        public void GetVertices(List<Vector3> list) { list.Clear(); list.AddRange(vertices); }
-        public void GetNormals(List<Vector3> list) { list.Clear(); list.AddRange(normals); }
 
         public void Clear() => Clear(true);
         public void Clear(bool keepVertexLayout)
@@ -321,18 +254,6 @@ namespace UnityEngine
             Vector3 lo = m_vertices[0], hi = m_vertices[0];
             foreach (var v in m_vertices) { lo = Vector3.Min(lo, v); hi = Vector3.Max(hi, v); }
             var b = new Bounds(); b.SetMinMax(lo, hi); bounds = b;
-        }
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[m_vertices.Length];
-            foreach (var s in m_submeshes)
-                for (int i = 0; i + 2 < s.Length; i += 3)
-                {
-                    var f = Vector3.Cross(m_vertices[s[i + 1]] - m_vertices[s[i]], m_vertices[s[i + 2]] - m_vertices[s[i]]);
-                    n[s[i]] += f; n[s[i + 1]] += f; n[s[i + 2]] += f;
-                }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            m_normals = n;
         }
         public void RecalculateTangents()
         {
@@ -357,12 +278,7 @@ namespace UnityEngine
             }
             m_tangents = t;
         }
-        public void MarkDynamic() { }
-        public void Optimize() { }
-        public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) m_readable = false; }
     }
-
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
 
     public class MeshFilter : Component
     {
@@ -381,16 +297,8 @@ namespace UnityEngine
         internal Material[] m_materials = Array.Empty<Material>();
         internal bool m_enabled = true;
         public bool enabled { get => m_enabled; set => m_enabled = value; }
-        public bool isVisible => m_enabled && gameObject.activeInHierarchy;
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
         public bool receiveShadows = true;
-        public int sortingOrder, sortingLayerID;
-        public string sortingLayerName = "Default";
-        public uint renderingLayerMask = 1;
-        public bool allowOcclusionWhenDynamic = true;
-        public MotionVectorGenerationMode motionVectorGenerationMode;
-        public LightProbeUsage lightProbeUsage;
-        public ReflectionProbeUsage reflectionProbeUsage;
         public Material sharedMaterial
         {
             get => m_materials.Length > 0 ? m_materials[0] : null;
@@ -422,11 +330,9 @@ namespace UnityEngine
             }
         }
         public Bounds localBounds { get => GetComponent<MeshFilter>()?.sharedMesh?.bounds ?? default; set { } }
-        public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(m_materials); }
-        public void GetMaterials(List<Material> m) { m.Clear(); m.AddRange(materials); }
     }
 
-    public class MeshRenderer : Renderer { public Mesh additionalVertexStreams; }
+    public class MeshRenderer : Renderer { }
 
     public class SkinnedMeshRenderer : Renderer
     {
@@ -434,12 +340,10 @@ namespace UnityEngine
         public Transform[] bones = Array.Empty<Transform>();
         public Transform rootBone;
         public SkinQuality quality;
-        public bool updateWhenOffscreen, skinnedMotionVectors = true;
+        public bool updateWhenOffscreen;
         Bounds m_localBounds; bool m_hasLocalBounds;
         public new Bounds localBounds { get => m_hasLocalBounds ? m_localBounds : sharedMesh ? sharedMesh.bounds : default; set { m_localBounds = value; m_hasLocalBounds = true; } }
         public override Bounds bounds => Physics.WorldBounds(rootBone ? rootBone : transform, localBounds);
-        public float GetBlendShapeWeight(int index) => 0f;
-        public void SetBlendShapeWeight(int index, float value) { }
 
         // Linear blend skinning of the shared mesh into this renderer's local space.
         public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
@@ -481,16 +385,10 @@ namespace UnityEngine
         public float startWidth = 1f, endWidth = 1f, widthMultiplier = 1f;
         public Color startColor = Color.white, endColor = Color.white;
         public Gradient colorGradient = new();
-        public AnimationCurve widthCurve = new();
-        public int numCapVertices, numCornerVertices;
-        public LineTextureMode textureMode;
-        public LineAlignment alignment;
         public int positionCount { get => m_positions.Length; set => Array.Resize(ref m_positions, Math.Max(0, value)); }
         internal override void AfterCopy(Func<Object, Object> remap) { base.AfterCopy(remap); m_positions = (Vector3[])m_positions.Clone(); }
         public void SetPosition(int index, Vector3 position) => m_positions[index] = position;
         public Vector3 GetPosition(int index) => m_positions[index];
-        public void SetPositions(Vector3[] positions) { if (positions.Length > m_positions.Length) positionCount = positions.Length; Array.Copy(positions, m_positions, positions.Length); }
-        public int GetPositions(Vector3[] positions) { var n = Math.Min(positions.Length, m_positions.Length); Array.Copy(m_positions, positions, n); return n; }
     }
 
     public class TrailRenderer : Renderer
@@ -499,11 +397,6 @@ namespace UnityEngine
         public bool emitting = true, autodestruct;
         public Color startColor = Color.white, endColor = Color.white;
         public Gradient colorGradient = new();
-        public AnimationCurve widthCurve = new();
-        public int numCapVertices, numCornerVertices;
-        public LineTextureMode textureMode;
-        public LineAlignment alignment;
-        public int positionCount => 0;
         public void Clear() { }
     }
 
@@ -511,12 +404,9 @@ namespace UnityEngine
     {
         public LightType type = LightType.Point;
         public Color color = Color.white;
-        public float intensity = 1f, range = 10f, spotAngle = 30f, bounceIntensity = 1f, shadowStrength = 1f, shadowBias = 0.05f, shadowNormalBias = 0.4f;
+        public float intensity = 1f, range = 10f, spotAngle = 30f, bounceIntensity = 1f, shadowStrength = 1f;
         public LightShadows shadows;
-        public LightRenderMode renderMode;
         public int cullingMask = -1;
-        public float colorTemperature = 6570f;
-        public bool useColorTemperature;
     }
 
     public class Camera : Behaviour
@@ -524,30 +414,9 @@ namespace UnityEngine
         static readonly List<Camera> s_cameras = new();
         public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f, depth, aspect = 16f / 9f;
         public int cullingMask = -1;
-        public bool orthographic;
-        public float orthographicSize = 5f;
-        public Color backgroundColor = Color.black;
-        public CameraClearFlags clearFlags = CameraClearFlags.Skybox;
-        public RenderTexture targetTexture;
         public Camera() { s_cameras.Add(this); }
         public static Camera main => s_cameras.Find(c => c && c.isActiveAndEnabled && c.CompareTag("MainCamera")) ?? s_cameras.Find(c => c && c.isActiveAndEnabled);
         public static Camera current => main;
-        public static Camera[] allCameras => s_cameras.FindAll(c => c && c.isActiveAndEnabled).ToArray();
-        public int pixelWidth => Screen.width;
-        public int pixelHeight => Screen.height;
-        public Vector3 WorldToScreenPoint(Vector3 p)
-        {
-            var local = transform.InverseTransformPoint(p);
-            var f = 0.5f * pixelHeight / Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-            return local.z == 0 ? new Vector3(0, 0, 0) : new Vector3(pixelWidth * 0.5f + local.x / local.z * f, pixelHeight * 0.5f + local.y / local.z * f, local.z);
-        }
-        public Vector3 WorldToViewportPoint(Vector3 p) { var s = WorldToScreenPoint(p); return new Vector3(s.x / pixelWidth, s.y / pixelHeight, s.z); }
-        public Ray ScreenPointToRay(Vector3 p)
-        {
-            var f = 0.5f * pixelHeight / Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-            var dir = new Vector3(p.x - pixelWidth * 0.5f, p.y - pixelHeight * 0.5f, f);
-            return new Ray(transform.position, transform.TransformDirection(dir));
-        }
         internal override void InitCopy(Component source, GameObject go) { base.InitCopy(source, go); s_cameras.Add(this); }
     }
 
@@ -558,20 +427,13 @@ namespace UnityEngine
         public LOD(float screenRelativeTransitionHeight, Renderer[] renderers) { this.screenRelativeTransitionHeight = screenRelativeTransitionHeight; this.renderers = renderers; fadeTransitionWidth = 0; }
     }
 
-    public enum LODFadeMode { None, CrossFade, SpeedTree }
-
     public class LODGroup : Component
     {
         public LOD[] m_lods = Array.Empty<LOD>();
-        public bool enabled = true, animateCrossFading;
-        public LODFadeMode fadeMode;
-        public Vector3 localReferencePoint;
+        public bool enabled = true;
         public float size = 1f;
-        public int lodCount => m_lods.Length;
         public LOD[] GetLODs() => Array.ConvertAll(m_lods, l => new LOD(l.screenRelativeTransitionHeight, (Renderer[])l.renderers?.Clone()) { fadeTransitionWidth = l.fadeTransitionWidth });
         public void SetLODs(LOD[] lods) => m_lods = Array.ConvertAll(lods, l => new LOD(l.screenRelativeTransitionHeight, (Renderer[])l.renderers?.Clone()) { fadeTransitionWidth = l.fadeTransitionWidth });
-        public void RecalculateBounds() { }
-        public void ForceLOD(int index) { }
         internal override void AfterCopy(Func<Object, Object> remap) =>
             m_lods = Array.ConvertAll(m_lods, l => new LOD(l.screenRelativeTransitionHeight, l.renderers is null ? null : Array.ConvertAll(l.renderers, r => (Renderer)remap(r))) { fadeTransitionWidth = l.fadeTransitionWidth });
     }
@@ -631,10 +493,7 @@ namespace UnityEngine
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys ?? Array.Empty<Keyframe>(); }
         public int length => keys.Length;
         public Keyframe this[int index] => keys[index];
-        public int AddKey(float time, float value) { var l = keys.ToList(); l.Add(new Keyframe(time, value)); keys = l.OrderBy(k => k.time).ToArray(); return Array.FindIndex(keys, k => k.time == time); }
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) => new(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => Linear(timeStart, value, timeEnd, value);
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd) => Linear(timeStart, valueStart, timeEnd, valueEnd);
         public float Evaluate(float time)
         {
             if (keys.Length == 0) return 0;
@@ -644,21 +503,6 @@ namespace UnityEngine
             return keys[^1].value;
         }
     }
-
-    public static class RenderSettings
-    {
-        public static Color ambientLight { get; set; } = Color.gray;
-        public static bool fog { get; set; }
-        public static Color fogColor { get; set; } = Color.gray;
-        public static float fogDensity { get; set; }
-    }
-
-    public static class QualitySettings
-    {
-        public static int pixelLightCount { get; set; } = 4;
-        public static float lodBias { get; set; } = 1f;
-        public static int GetQualityLevel() => 0;
-    }
 }
 
 namespace UnityEngine.Rendering
@@ -667,8 +511,4 @@ namespace UnityEngine.Rendering
     public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
     public enum IndexFormat { UInt16, UInt32 }
     public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLES2 = 8, OpenGLES3 = 11, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21 }
-    public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume = 2, CustomProvided = 4 }
-    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
-    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
-    public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
 }

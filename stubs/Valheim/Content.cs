@@ -190,7 +190,7 @@ public static partial class Content
         "Iron", "ElderBark", "WolfFang", "LoxPelt", "BlackMetal", "LinenThread", "Carapace", "YggdrasilWood", "Copper", "AskHide", "CharredBone", "FlametalNew", "MooseHide",
     };
 
-    // (bow, draw seconds, pierce, per level)
+    // (bow, draw seconds, pierce)
     private static readonly (string name, float draw, float pierce)[] Bows =
     {
         ("Bow", 1f, 22f), ("BowFineWood", 0.95f, 32f), ("BowHuntsman", 0.9f, 42f), ("BowDraugrFang", 0.85f, 47f),

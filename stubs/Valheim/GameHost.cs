@@ -42,8 +42,7 @@ public static class GameHost
         GameObject camera = Child(Root.transform, "GameCamera");
         camera.tag = "MainCamera";
         camera.transform.localPosition = new Vector3(0f, 2f, -4f);
-        camera.AddComponent<Camera>().fieldOfView = 65f;
-        camera.AddComponent<AudioListener>();
+        camera.AddComponent<Camera>();
         camera.AddComponent<GameCamera>();
     }
 
