@@ -34,4 +34,5 @@ foreach (string name in new[] { "potato_kraken_axe", "potato_thryms_pair", "pota
 }
 Console.WriteLine($"Quivers in ObjectDB: {ObjectDB.instance.m_items.FindAll(i => i.name.StartsWith("PotatoQuiver_")).Count}");
 Console.WriteLine($"Patched: {string.Join(" ", System.Linq.Enumerable.Select(HarmonyLib.Harmony.GetAllPatchedMethods(), m => m.DeclaringType.Name + "." + m.Name))}; creature Ticker: {System.Linq.Enumerable.Any(Chainloader.PluginInfos[BelvoTec.Plugin.Id].Instance.GetComponents<MonoBehaviour>(), b => b.GetType().Name == "Ticker")}");
+Console.WriteLine($"Kraken Axe glow: {ObjectDB.instance.GetItemPrefab("potato_kraken_axe")?.transform.Find("attach/kraken_axe").GetComponent<MeshRenderer>().sharedMaterial.GetColor("_EmissionColor")}");
 Console.WriteLine($"{player.GetPlayerName()} ran {Time.frameCount} frames; settings in {Path.Combine(root, "config", "potato.fighter.cfg")}");

@@ -325,7 +325,9 @@ namespace BelvoTec
                 // Odds of 0 never return the arrow.
                 if (UnityEngine.Random.value < chance.Odds)
                 {
-                    GameObject drop = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(chance.Spawn) : null;
+                    // The arrow's own item comes back under its own name, however the list wrote it.
+                    GameObject drop = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(
+                        string.Equals(chance.Spawn, arrow, StringComparison.OrdinalIgnoreCase) ? arrow : chance.Spawn) : null;
                     if (!drop)
                     {
                         // Warned once per unknown name. Such an arrow is neither returned nor

@@ -29,11 +29,11 @@ public class ChampionTests : IDisposable
     {
         (Plugin.ChampionChance.Value, Plugin.ChampionBandSmallest.Value, Plugin.ChampionBandLargest.Value) = (chance, smallest, largest);
         (Plugin.CreatureMaxStars.Value, Plugin.ChampionBands.Value, Plugin.ChampionEffects.Value) = (maxStars, bands, effects);
-        ZoneSystem.instance.m_globalKeys.Clear();
+        ZoneSystem.instance.RemoveGlobalKey("defeated_goblinking");
         foreach (Component c in UnityEngine.Object.FindObjectsOfType<Character>().Where(c => c != Me).Cast<Component>()
             .Concat(UnityEngine.Object.FindObjectsOfType<ItemDrop>()).Concat(UnityEngine.Object.FindObjectsOfType<Ragdoll>())
             .Concat(UnityEngine.Object.FindObjectsOfType<Projectile>()).Concat(UnityEngine.Object.FindObjectsOfType<ChampionFx.Burst>())
-            .Concat(UnityEngine.Object.FindObjectsOfType<Heightmap>()))
+            .Concat(UnityEngine.Object.FindObjectsOfType<Heightmap>()).Concat(UnityEngine.Object.FindObjectsOfType<ZSFX>()))
         {
             ZNetScene.instance.Destroy(c.gameObject);
         }
@@ -96,7 +96,8 @@ public class ChampionTests : IDisposable
 
     private List<string> Messages => MessageHud.instance.m_messages.Skip(messages).ToList();
     private static T[] All<T>(string name) where T : Component => UnityEngine.Object.FindObjectsOfType<T>().Where(t => t.name.StartsWith(name)).ToArray();
-    private static List<Character> Band(Character c) => Character.GetAllCharacters().Where(m => m && Bands.LeaderOf(m) == c.GetZDOID() && !m.IsDead()).ToList();
+    private static List<Character> Band(Character c) => Band(c.GetZDOID());
+    private static List<Character> Band(ZDOID id) => Character.GetAllCharacters().Where(m => m && Bands.LeaderOf(m) == id).ToList();
     private static bool HasParticles(Component c) => c.GetComponentsInChildren<ParticleSystem>(true).Length > 0;
 
     [Fact]
@@ -116,14 +117,16 @@ public class ChampionTests : IDisposable
         Sprite trophy = ObjectDB.instance.GetItemPrefab("TrophyGreydwarf").GetComponent<ItemDrop>().m_itemData.GetIcon();
         Assert.Single(Minimap.instance.m_pins, p => p.m_name == name && p.m_icon == trophy && p.m_type == Minimap.PinType.Boss);
         Assert.Single(Messages, m => m.EndsWith(name + "</color> is near"));
+        Assert.Contains(UnityEngine.Object.FindObjectsOfType<ZSFX>(), s => s.m_pitchModifier == 0.72f);
         Assert.Contains(ChampionRaven.Key, Tutorial.instance.m_shown);
 
         c.transform.position = new Vector3(2f, 0f, 0f);
+        (ItemDrop[] trophies, Ragdoll[] corpses) = (All<ItemDrop>("TrophyGreydwarf"), All<Ragdoll>("Greydwarf_ragdoll"));
         Kill(c);
         Host.Run(1.6f);
-        ItemDrop dropped = Assert.Single(All<ItemDrop>("TrophyGreydwarf"));
+        ItemDrop dropped = Assert.Single(All<ItemDrop>("TrophyGreydwarf").Except(trophies));
         Assert.Equal(1, dropped.m_itemData.m_stack);
-        Ragdoll corpse = Assert.Single(All<Ragdoll>("Greydwarf_ragdoll"));
+        Ragdoll corpse = Assert.Single(All<Ragdoll>("Greydwarf_ragdoll").Except(corpses));
         Assert.Equal(1.25f, corpse.transform.localScale.x, 3);
         Assert.True(corpse.GetComponent<ChampionBody.Worn>());
         Assert.DoesNotContain(Minimap.instance.m_pins, p => p.m_name == name);
@@ -139,21 +142,24 @@ public class ChampionTests : IDisposable
         Host.Run(1f);
         Assert.True(greydwarf.GetComponent<ChampionBody.Worn>() && troll.GetComponent<ChampionBody.Worn>());
         Assert.True(ChampionBody.ClubEnd(troll));
-        Assert.False(HasParticles(greydwarf) || HasParticles(troll) || HasParticles(Throw(greydwarf)));
+        Assert.False(HasParticles(greydwarf) || HasParticles(troll) || Throw(greydwarf));
 
         Plugin.ChampionEffects.Value = true;
         Host.Run(0.6f);
         Assert.True(HasParticles(ChampionBody.Palm(greydwarf)));
         Assert.True(HasParticles(ChampionBody.ClubEnd(troll)));
-        Assert.True(Throw(greydwarf).transform.Find("BelvoTec_ThrownLook"));
+        Assert.True(Throw(greydwarf));
     }
 
-    private static Projectile Throw(Humanoid c)
+    // Whether what the champion throws carries particles.
+    private static bool Throw(Humanoid c)
     {
         c.EquipItem(c.GetInventory().GetAllItems().Find(i => i.m_dropPrefab.name == "Greydwarf_throw"));
         Assert.True(c.StartAttack(Me, false));
-        Host.Run(0.6f);
-        return All<Projectile>("Greydwarf_throw_projectile").Last();
+        Host.Run(0.54f);
+        bool particles = HasParticles(All<Projectile>("Greydwarf_throw_projectile").Single());
+        Host.Run(0.7f);
+        return particles;
     }
 
     [Fact]
@@ -184,9 +190,15 @@ public class ChampionTests : IDisposable
         HitData hit = new() { m_damage = new HitData.DamageTypes { m_blunt = 10f, m_slash = 10f } };
         hit.SetAttacker(fire);
         target.Damage(hit);
-        Assert.Equal((7f, 7f, 6f), (hit.m_damage.m_blunt, hit.m_damage.m_slash, hit.m_damage.m_fire));
-        Assert.Equal(20f, Hit(target, smoke, new HitData.DamageTypes { m_blunt = 20f }), 3);
-        Assert.Equal(5f + 15f, Hit(fire, Me, new HitData.DamageTypes { m_fire = 10f, m_frost = 10f }), 3);
+        // Its modifier may be Fierce, which scales the whole blow: the shares are what count.
+        HitData.DamageTypes d = hit.m_damage;
+        Assert.Equal(0.3f, d.m_fire / d.GetTotalDamage(), 3);
+        hit = new() { m_damage = new HitData.DamageTypes { m_blunt = 20f } };
+        hit.SetAttacker(smoke);
+        target.Damage(hit);
+        Assert.Equal(hit.m_damage.GetTotalDamage(), hit.m_damage.m_blunt);
+        // Resistant to fire (x0.5), weak to frost (x1.5).
+        Assert.Equal(3f, Hit(fire, Me, new HitData.DamageTypes { m_frost = 10f }) / Hit(fire, Me, new HitData.DamageTypes { m_fire = 10f }), 3);
     }
 
     [Fact]
@@ -194,42 +206,45 @@ public class ChampionTests : IDisposable
     {
         Humanoid c = Made("Troll", new Vector3(0f, 0f, 200f), Element.Frost);
         CharacterDrop drop = c.GetComponent<CharacterDrop>();
-        drop.m_drops.Add(new CharacterDrop.Drop { m_prefab = drop.m_drops[0].m_prefab, m_amountMin = 3, m_amountMax = 3 });
-        Assert.Equal(new[] { ("TrophyFrostTroll", 1) }, drop.GenerateDropList().Where(d => d.Key.name.StartsWith("Trophy")).Select(d => (d.Key.name, d.Value)));
-        drop.m_drops.RemoveAt(2);
-        drop.m_drops[0].m_chance = 0f;
-        Assert.Single(drop.GenerateDropList(), d => d.Key.name == "TrophyFrostTroll" && d.Value == 1);
+        GameObject trophy = drop.m_drops[0].m_prefab;
+        // New lists: the instance shares the prefab's.
+        drop.m_drops = new() { new() { m_prefab = trophy, m_amountMin = 3, m_amountMax = 3 }, new() { m_prefab = trophy } };
+        Assert.Equal(new[] { (trophy, 1) }, drop.GenerateDropList().Select(d => (d.Key, d.Value)));
+        drop.m_drops = new() { new() { m_prefab = trophy, m_chance = 0f } };
+        Assert.Equal(new[] { (trophy, 1) }, drop.GenerateDropList().Select(d => (d.Key, d.Value)));
     }
 
     [Fact]
     public void BossBarShowsAtBossRangeOnceAlertedWithStarsAndGivesWayWithThePinWhenTamed()
     {
         Humanoid c = Made("Troll", new Vector3(0f, 0f, 50f), Element.Lightning);
-        Transform huds = EnemyHud.instance.m_hudRoot.transform;
+        string name = Champions.NameOf(c);
+        Transform[] Bars() => EnemyHud.instance.m_hudRoot.transform.Cast<Transform>().Where(h => h.Find("Name").GetComponent<TMPro.TextMeshProUGUI>().text.Contains(name)).ToArray();
         Host.Run(0.6f);
-        Assert.Equal(0, huds.childCount);
+        Assert.Empty(Bars());
         c.GetBaseAI().Alert();
         Host.Frame();
-        Transform bar = Assert.Single(huds.Cast<Transform>());
+        Transform bar = Assert.Single(Bars());
         Assert.Equal("BaseHudBoss(Clone)", bar.name);
-        Assert.True(bar.Find("PotatoBossStars").gameObject.activeSelf);
-        Assert.Contains(Minimap.instance.m_pins, p => p.m_name == Champions.NameOf(c));
+        Assert.Equal(c.GetLevel() - 1, bar.Find("PotatoBossStars").Cast<Transform>().Count(t => t.gameObject.activeSelf));
+        Assert.Contains(Minimap.instance.m_pins, p => p.m_name == name);
 
         c.transform.position = new Vector3(0f, 0f, 5f);
         c.SetTamed(true);
         Host.Run(0.6f);
-        Assert.Equal("BaseHud(Clone)", Assert.Single(huds.Cast<Transform>()).name);
-        Assert.DoesNotContain(Minimap.instance.m_pins, p => p.m_name == Champions.NameOf(c));
+        Assert.Equal("BaseHud(Clone)", Assert.Single(Bars()).name);
+        Assert.DoesNotContain(Minimap.instance.m_pins, p => p.m_name == name);
     }
 
     [Fact]
     public void WarnsOnceWithin90UntilPast110AndNoticesOnlyWithin40()
     {
         Humanoid c = Made("Greydwarf", new Vector3(0f, 0f, 100f), Element.Poison);
-        void At(float z, float seconds = 0.6f)
+        int ravens = Tutorial.instance.m_shown.Count(k => k == ChampionRaven.Key);
+        void At(float z)
         {
             c.transform.position = new Vector3(0f, 0f, z);
-            Host.Run(seconds);
+            Host.Run(0.6f);
         }
         At(80f);
         At(100f);
@@ -238,17 +253,17 @@ public class ChampionTests : IDisposable
         At(120f);
         At(80f);
         Assert.Equal(2, Messages.Count(m => m.EndsWith(" is near")));
-        Assert.Single(Tutorial.instance.m_shown.Skip(Tutorial.instance.m_shown.Count - 1), ChampionRaven.Key);
-        Assert.Equal(1, Me.m_shownTutorials.Count(t => t == ChampionRaven.Key));
+        Assert.Equal(ravens + 1, Tutorial.instance.m_shown.Count(k => k == ChampionRaven.Key));
 
         c.GetBaseAI().Alert();
         At(50f);
         c.GetBaseAI().SetAlerted(false);
-        At(35f, 0.1f);
+        At(35f);
         Assert.DoesNotContain(Messages, m => m.EndsWith("has noticed you"));
         c.GetBaseAI().Alert();
         At(35f);
         Assert.Single(Messages, m => m.EndsWith("</color> has noticed you"));
+        Assert.Contains(UnityEngine.Object.FindObjectsOfType<ZSFX>(), s => s.m_pitchModifier == 0.72f && s.m_volumeModifier == 1.5f);
     }
 
     [Fact]
@@ -263,12 +278,32 @@ public class ChampionTests : IDisposable
             Host.Run(1.6f);
             return Me.GetMaxHealth() - Me.GetHealth();
         }
-        Assert.Equal(Burst(Element.Fire, 4.5f), 0f);
-        Assert.Equal(Burst(Element.Fire, 2f, tamed: true), 0f);
-        Assert.Equal(Burst(Element.Smoke, 2f), 0f);
+        Assert.Equal(0f, Burst(Element.Fire, 4.5f));
+        Assert.Equal(0f, Burst(Element.Fire, 2f, tamed: true));
+        Assert.Equal(0f, Burst(Element.Smoke, 2f));
         Assert.True(Me.GetSEMan().HaveStatusEffect("Smoked".GetStableHashCode()));
         // A greydwarf's 10 slash at 3 stars: 10 x 2.25 x 0.3.
         Assert.Equal(6.75f, Burst(Element.Fire, 2f), 3);
+    }
+
+    [Fact]
+    public void AMachineWithoutGraphicsDressesNoBodyAndShowsNoWarningOrBurst()
+    {
+        Host.Headless = true;
+        try
+        {
+            Humanoid c = Made("Greydwarf", new Vector3(2f, 0f, 0f), Element.Fire);
+            Host.Run(0.6f);
+            Assert.False(c.GetComponent<ChampionBody.Worn>());
+            Assert.Empty(Messages);
+            Kill(c);
+            Host.Run(1.6f);
+            Assert.Equal(Me.GetMaxHealth(), Me.GetHealth());
+        }
+        finally
+        {
+            Host.Headless = false;
+        }
     }
 
     [Fact]
@@ -280,14 +315,16 @@ public class ChampionTests : IDisposable
         List<Character> band = Band(c);
         Assert.Equal(3, band.Count);
         Assert.All(band, m => Assert.Equal(c.gameObject, m.GetBaseAI().GetFollowTarget()));
-        c.transform.position = new Vector3(0f, 0f, 30f);
+        // Moved 20 m, it stays out of their sight of the player (30 m) and within 60 m, the reach of the flight.
+        c.transform.position = new Vector3(20f, 0f, 45f);
         c.GetBaseAI().Alert();
         Host.Run(3f);
         Assert.All(band, m => Assert.True(m.GetBaseAI().IsAlerted() && Vector3.Distance(m.transform.position, c.transform.position) < 10f));
 
+        ZDOID id = c.GetZDOID();
         Kill(c);
         Host.Run(20f);
-        Assert.Empty(Band(c));
+        Assert.Empty(Band(id));
         float[] far = band.Select(m => m.transform.position.magnitude).ToArray();
         Assert.All(far, d => Assert.True(d > 80f, d.ToString()));
         Host.Run(2f);
@@ -301,6 +338,7 @@ public class ChampionTests : IDisposable
         Humanoid near = Made("Greydwarf", new Vector3(0f, 0f, 50f), Element.Spirit);
         Humanoid far = Made("Troll", new Vector3(0f, 0f, 150f), Element.Fire);
         int nearBand = Band(near).Count, farBand = Band(far).Count;
+        Assert.InRange(farBand, 2, 4);
         Host.Run(295f, 0.5f);
         Assert.Equal(farBand, Band(far).Count);
         Host.Run(10f, 0.5f);

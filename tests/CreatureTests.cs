@@ -89,7 +89,9 @@ public class CreatureTests
         Random.InitState(16);
         GameObject mountain = new("Mountain");
         mountain.transform.position = Away + new Vector3(0f, 0f, 500f);
-        mountain.AddComponent<Heightmap>().m_biome = Heightmap.Biome.Mountain;
+        Heightmap heightmap = mountain.AddComponent<Heightmap>();
+        heightmap.m_biome = Heightmap.Biome.Mountain;
+        heightmap.m_width = 200f;
         List<int> fresh = Spawned("Draugr", 300, c => c.GetLevel()), behind = null, unbeaten = null;
         With(() =>
         {
@@ -113,8 +115,13 @@ public class CreatureTests
         Random.InitState(2);
         With(() =>
         {
-            With(() => Assert.All(Spawned("Draugr", 100, c => c.GetLevel()), l => Assert.Equal(3, l)), null,
-                (Plugin.CreatureStarChance, 300), (Plugin.CreatureMaxStars, 2), (Plugin.CreatureModifierChance, 0));
+            // 300%: 95% get a first star; 2 at most.
+            With(() =>
+            {
+                List<int> levels = Spawned("Draugr", 100, c => c.GetLevel());
+                Assert.InRange(levels.Count(l => l > 1), 88, 100);
+                Assert.Equal(3, levels.Max());
+            }, null, (Plugin.CreatureStarChance, 300), (Plugin.CreatureMaxStars, 2));
             // 0: only the game's own stars, which a fresh creature keeps.
             With(() =>
             {

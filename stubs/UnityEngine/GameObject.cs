@@ -41,6 +41,9 @@ namespace UnityEngine
             }
         }
 
+        // Look-ups that skip inactive objects: a prefab under the host's asset root answers as an asset does, by activeSelf up to that root.
+        bool activeForLookUp { get { for (var t = m_transform; t is not null && t.m_gameObject != Host.AssetRoot; t = t.m_parent) if (!t.m_gameObject.m_active || t.m_gameObject.m_destroyed) return false; return true; } }
+
         public void SetActive(bool value)
         {
             if (m_destroyed || m_active == value) return;
@@ -108,7 +111,7 @@ namespace UnityEngine
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive)
         {
-            if (!includeInactive && !activeInHierarchy) return default;
+            if (!includeInactive && !activeForLookUp) return default;
             var own = GetComponent<T>(); if (own is not null) return own;
             foreach (var ch in m_transform.m_children)
             {
@@ -119,7 +122,7 @@ namespace UnityEngine
         }
         public Component GetComponentInChildren(Type type, bool includeInactive = false)
         {
-            if (!includeInactive && !activeInHierarchy) return null;
+            if (!includeInactive && !activeForLookUp) return null;
             var own = GetComponent(type); if (own is not null) return own;
             foreach (var ch in m_transform.m_children) { var r = ch.m_gameObject.GetComponentInChildren(type, includeInactive); if (r is not null) return r; }
             return null;
@@ -135,7 +138,7 @@ namespace UnityEngine
         }
         static void CollectChildren<T>(GameObject go, List<T> l, bool includeInactive)
         {
-            if (!includeInactive && !go.activeInHierarchy) return;
+            if (!includeInactive && !go.activeForLookUp) return;
             Collect(go, l);
             foreach (var ch in go.m_transform.m_children) CollectChildren(ch.m_gameObject, l, includeInactive);
         }
@@ -144,20 +147,20 @@ namespace UnityEngine
         public T GetComponentInParent<T>(bool includeInactive)
         {
             for (var t = m_transform; t is not null; t = t.m_parent)
-                if (includeInactive || t.m_gameObject.activeInHierarchy) { var r = t.m_gameObject.GetComponent<T>(); if (r is not null) return r; }
+                if (includeInactive || t.m_gameObject.activeForLookUp) { var r = t.m_gameObject.GetComponent<T>(); if (r is not null) return r; }
             return default;
         }
         public Component GetComponentInParent(Type type, bool includeInactive = false)
         {
             for (var t = m_transform; t is not null; t = t.m_parent)
-                if (includeInactive || t.m_gameObject.activeInHierarchy) { var r = t.m_gameObject.GetComponent(type); if (r is not null) return r; }
+                if (includeInactive || t.m_gameObject.activeForLookUp) { var r = t.m_gameObject.GetComponent(type); if (r is not null) return r; }
             return null;
         }
         public T[] GetComponentsInParent<T>(bool includeInactive = false)
         {
             var l = new List<T>();
             for (var t = m_transform; t is not null; t = t.m_parent)
-                if (includeInactive || t.m_gameObject.activeInHierarchy) Collect(t.m_gameObject, l);
+                if (includeInactive || t.m_gameObject.activeForLookUp) Collect(t.m_gameObject, l);
             return l.ToArray();
         }
 

@@ -12,6 +12,8 @@ namespace UnityEngine
         static bool s_headless;
 
         public static bool Headless { get => s_headless; set => s_headless = value; }
+        // The object whose children stand for assets (prefabs): look-ups on them go by activeSelf, though the root is inactive.
+        public static GameObject AssetRoot { get; set; }
 
         internal static void Register(MonoBehaviour mb) => s_behaviours.Add(mb);
         internal static void Unregister(MonoBehaviour mb) => s_behaviours.Remove(mb);
@@ -22,6 +24,8 @@ namespace UnityEngine
         public static void Frame(float deltaTime = 0.02f)
         {
             Time.deltaTime = Time.fixedDeltaTime = deltaTime;
+            Time.time += deltaTime;
+            Time.fixedTime = Time.time;
             Time.frameCount++;
             Input.NextFrame();
             var all = s_behaviours.ToArray();

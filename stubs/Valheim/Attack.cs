@@ -169,7 +169,7 @@ public class Attack
         if (hitAny) m_character.RaiseSkill(m_weapon.m_shared.m_skillType, 1f);
     }
 
-    // Shots: the weapon's projectile (or its ammo's), sped by the draw, spread by the accuracy; the ammo is used up.
+    // Shots: the weapon's projectile (or its ammo's), sped by the draw (the ammo's own speed on top), spread by the accuracy; the ammo is used up.
     public void FireProjectileBurst()
     {
         GameObject prefab = m_ammoItem != null && m_ammoItem.m_shared.m_attack.m_attackProjectile ? m_ammoItem.m_shared.m_attack.m_attackProjectile : m_attackProjectile;
@@ -181,7 +181,7 @@ public class Attack
             float spread = Mathf.Lerp(m_projectileAccuracyMin, m_projectileAccuracy, pct);
             Vector3 dir = Quaternion.Euler(Random.Range(-spread, spread), Random.Range(-spread, spread), 0f) * Quaternion.LookRotation(aimDir) * Vector3.forward;
             if (m_launchAngle != 0f) dir = Quaternion.AngleAxis(m_launchAngle, Vector3.Cross(dir, Vector3.up).normalized) * dir;
-            float speed = Mathf.Lerp(m_projectileVelMin, m_projectileVel, pct);
+            float speed = Mathf.Lerp(m_projectileVelMin, m_projectileVel, pct) + (m_ammoItem != null ? m_ammoItem.m_shared.m_attack.m_projectileVel : 0f);
             HitData hit = MakeHit();
             hit.m_ranged = true;
             Skills.SkillType skill = hit.m_skill;

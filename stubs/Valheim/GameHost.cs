@@ -13,6 +13,7 @@ public static class GameHost
     {
         Holder = new GameObject("Content");
         Holder.SetActive(false);
+        Host.AssetRoot = Holder;
         Object.DontDestroyOnLoad(Holder);
         Content.Build(Holder.transform);
 

@@ -179,6 +179,7 @@ public class Inventory
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.Find(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
     public int CountItems(string name) { int n = 0; foreach (ItemDrop.ItemData i in m_inventory) if (i.m_shared.m_name == name) n += i.m_stack; return n; }
     public void Changed() => m_onChanged?.Invoke();
+    public void Changed(bool a, bool b) => Changed();
 
     public Vector2i FindEmptySlot(bool topFirst = true)
     {
