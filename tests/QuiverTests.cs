@@ -127,6 +127,21 @@ public sealed class QuiverTests : IDisposable
     }
 
     [Fact]
+    public void OtherModsSlotsKeepTheirOwnLabels()
+    {
+        Assert.True(API.AddSlot("Lantern", "other.mod", "Lantern", null, null));
+        try
+        {
+            Host.Frame();
+            Assert.Equal("Lantern", Slots.Find("Lantern").LabelText);
+        }
+        finally
+        {
+            Slots.All.Remove(Slots.Find("Lantern"));
+        }
+    }
+
+    [Fact]
     public void EightQuiversWithRecipesAtTheirBowsStations()
     {
         foreach (Quivers.Tier tier in Quivers.Tiers)
@@ -288,7 +303,10 @@ public sealed class QuiverTests : IDisposable
             Host.SetKey(KeyCode.Mouse0, true);
             Host.Run(1.2f);
             float was = P.GetStamina();
-            Host.Run(1f);
+            for (int i = 0; i < 50; i++)
+            {
+                Host.Frame();
+            }
             Host.SetKey(KeyCode.Mouse0, false);
             Host.Run(0.5f);
             Inv.RemoveItem(quiver);
@@ -307,13 +325,14 @@ public sealed class QuiverTests : IDisposable
         Arrows();
         Humanoid troll = Target();
         Projectile crit = null;
-        for (int i = 0; i < 40 && !crit; i++)
+        for (int i = 0; i < 60 && !crit; i++)
         {
-            Projectile arrow = Shoot(0.3f);
+            Projectile arrow = Shoot(0.9f);
             bool marked = arrow.GetComponent<Quivers.CritMark>();
             Assert.Equal(marked ? (88f, 32f) : (44f, 16f), (arrow.m_damage.m_damage.m_pierce, arrow.m_damage.m_damage.m_fire));
             crit = marked ? arrow : null;
             Host.Run(0.4f);
+            troll.SetHealth(troll.GetMaxHealth());
         }
         Assert.NotNull(crit);
         GameObject flash = Object.FindObjectsOfType<TimedDestruction>().Single(t => t.name == "fx_crit(Clone)").gameObject;

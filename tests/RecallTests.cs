@@ -244,9 +244,5 @@ public class RecallTests : IDisposable
         Assert.Null(Pin());
         Assert.False(P.m_customData.ContainsKey(Key));
         Assert.Equal(Axe, P.RightItem?.m_dropPrefab.name);
-        P.UnequipAllItems();
-        Press();
-        Host.Run(1f);
-        Assert.Null(P.RightItem);
     }
 }

@@ -57,7 +57,7 @@ namespace EpicLoot.MagicItemEffects
         public static void Attack_OnAttackTrigger_Prefix(Attack __instance)
         {
             var weapon = __instance.m_weapon;
-            if (weapon?.m_customData == null || !weapon.m_customData.ContainsKey(Key) || !__instance.m_attackProjectile) return;
+            if (weapon?.m_customData == null || !weapon.m_customData.ContainsKey(Key) || __instance.m_attackType != Attack.AttackType.Projectile) return;
             for (int i = 0; i < Extra; i++)
             {
                 __instance.FireProjectileBurst();
