@@ -317,6 +317,8 @@ public class ChampionTests : IDisposable
         Assert.All(band, m => Assert.Equal(c.gameObject, m.GetBaseAI().GetFollowTarget()));
         // Moved 20 m, it stays out of their sight of the player (30 m) and within 60 m, the reach of the flight.
         c.transform.position = new Vector3(20f, 0f, 45f);
+        // A member that has lost its champion (as one loaded before it) finds it again.
+        band[0].GetBaseAI().SetFollowTarget(null);
         c.GetBaseAI().Alert();
         Host.Run(3f);
         Assert.All(band, m => Assert.True(m.GetBaseAI().IsAlerted() && Vector3.Distance(m.transform.position, c.transform.position) < 10f));

@@ -167,6 +167,28 @@ public class CreatureTests
     }
 
     [Fact]
+    public void ACreatureAnotherMachineOwnsIsRolledOnlyIfItComesHereWithinTenSeconds()
+    {
+        With(() =>
+        {
+            Character soon = Make("Draugr", Away, 1, loaded: false), late = Make("Draugr", Away + Vector3.right * 4f, 1, loaded: false);
+            soon.m_nview.GetZDO().SetOwner(-1L);
+            late.m_nview.GetZDO().SetOwner(-1L);
+            Host.Run(0.5f);
+            Assert.False(soon.m_nview.GetZDO().GetBool(Rolled));
+            soon.m_nview.ClaimOwnership();
+            Host.Frame();
+            Assert.True(soon.m_nview.GetZDO().GetBool(Rolled));
+            // Still fresh (under 15 s), but dropped from the queue after 10.
+            Host.Run(10f);
+            late.m_nview.ClaimOwnership();
+            Host.Frame();
+            Assert.False(late.m_nview.GetZDO().GetBool(Rolled));
+            Remove(soon, late);
+        }, "defeated_fader");
+    }
+
+    [Fact]
     public void PastTwoStarsHealthDamageAndLootGrowLessThanTheGames()
     {
         Random.InitState(4);

@@ -6,7 +6,6 @@ namespace UnityEngine
 {
     public static class Host
     {
-
         static readonly List<MonoBehaviour> s_behaviours = new();
         static readonly List<(Object obj, float due)> s_destroys = new();
         static bool s_headless;
@@ -24,8 +23,7 @@ namespace UnityEngine
         public static void Frame(float deltaTime = 0.02f)
         {
             Time.deltaTime = Time.fixedDeltaTime = deltaTime;
-            Time.time += deltaTime;
-            Time.fixedTime = Time.time;
+            Time.timeAsDouble += deltaTime;
             Time.frameCount++;
             Input.NextFrame();
             var all = s_behaviours.ToArray();
@@ -87,9 +85,11 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time { get; internal set; }
+        // Kept as a double so long runs don't drift; read as float like the engine's.
+        public static double timeAsDouble { get; internal set; }
+        public static float time => (float)timeAsDouble;
         public static float deltaTime { get; internal set; } = 0.02f;
-        public static float fixedTime { get; internal set; }
+        public static float fixedTime => time;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static int frameCount { get; internal set; }
     }
