@@ -166,6 +166,9 @@ public class WeaponTests : IDisposable
         try
         {
             Plugin.ExplosionSize.Value = 50;
+            // The prefab and its effect follow at once: 1.45 m, shown at 1.45 / 2.5 of the effect's size.
+            Aoe prefab = ZNetScene.instance.GetPrefab(KrakenAxe.IceBurstName).GetComponent<Aoe>();
+            Assert.Equal((1.45f, 0.58f), (prefab.m_radius, prefab.m_initiateEffect.m_effectPrefabs[0].m_prefab.transform.localScale.x), new Tolerance2());
             Press(KeyCode.Mouse2, KeyCode.LeftShift);
             Assert.Equal(1.45f, IceBurst().m_radius, 3);
             Host.Run(0.6f);
@@ -416,6 +419,12 @@ public class WeaponTests : IDisposable
         Game.Install(root);
         File.WriteAllText(Path.Combine(root, "config", "potato.tweaks.cfg"), "[2 - Visual effects]\nUpgrade glow = true\nUpgrade glow strength = 0.2\n");
         Assert.Contains("Kraken Axe glow: " + Frost, Game.RunExample(root));
+    }
+
+    private sealed class Tolerance2 : IEqualityComparer<(float, float)>
+    {
+        public bool Equals((float, float) a, (float, float) b) => Mathf.Abs(a.Item1 - b.Item1) < 0.01f && Mathf.Abs(a.Item2 - b.Item2) < 0.01f;
+        public int GetHashCode((float, float) v) => 0;
     }
 
     private sealed class Tolerance : IEqualityComparer<(float, float, float)>
