@@ -106,6 +106,14 @@ public class WeaponTests : IDisposable
 
     private static (string, int, int)[] Resources(Recipe recipe) => recipe.m_resources.Select(r => (r.m_resItem.name, r.m_amount, r.m_amountPerLevel)).ToArray();
 
+    private static readonly IEqualityComparer<float> Near = new Tolerance();
+
+    private sealed class Tolerance : IEqualityComparer<float>
+    {
+        public bool Equals(float a, float b) => Mathf.Abs(a - b) < 0.01f;
+        public int GetHashCode(float v) => 0;
+    }
+
     private static float Speed => P.GetComponent<ZSyncAnimation>().GetSpeed();
 
     // ---- Kraken Axe
@@ -129,7 +137,7 @@ public class WeaponTests : IDisposable
         events.Speed(1f);
         Assert.Equal(1.49f, events.m_animator.speed);
         Projectile axe = Thrown(KrakenAxe.ProjectileName);
-        Assert.Equal((32f, 1.5f, 792f), (axe.m_vel.magnitude, axe.m_gravity, axe.m_rotateVisual), new Tolerance());
+        Assert.Equal(new[] { 32f, 1.5f, 792f }, new[] { axe.m_vel.magnitude, axe.m_gravity, axe.m_rotateVisual }, Near);
         Host.Run(2f);
         Assert.Equal(1f, Speed);
         // Called back to the hand, then the chop.
@@ -168,7 +176,7 @@ public class WeaponTests : IDisposable
             Plugin.ExplosionSize.Value = 50;
             // The prefab and its effect follow at once: 1.45 m, shown at 1.45 / 2.5 of the effect's size.
             Aoe prefab = ZNetScene.instance.GetPrefab(KrakenAxe.IceBurstName).GetComponent<Aoe>();
-            Assert.Equal((1.45f, 0.58f), (prefab.m_radius, prefab.m_initiateEffect.m_effectPrefabs[0].m_prefab.transform.localScale.x), new Tolerance2());
+            Assert.Equal(new[] { 1.45f, 0.58f }, new[] { prefab.m_radius, prefab.m_initiateEffect.m_effectPrefabs[0].m_prefab.transform.localScale.x }, Near);
             Press(KeyCode.Mouse2, KeyCode.LeftShift);
             Assert.Equal(1.45f, IceBurst().m_radius, 3);
             Host.Run(0.6f);
@@ -419,17 +427,5 @@ public class WeaponTests : IDisposable
         Game.Install(root);
         File.WriteAllText(Path.Combine(root, "config", "potato.tweaks.cfg"), "[2 - Visual effects]\nUpgrade glow = true\nUpgrade glow strength = 0.2\n");
         Assert.Contains("Kraken Axe glow: " + Frost, Game.RunExample(root));
-    }
-
-    private sealed class Tolerance2 : IEqualityComparer<(float, float)>
-    {
-        public bool Equals((float, float) a, (float, float) b) => Mathf.Abs(a.Item1 - b.Item1) < 0.01f && Mathf.Abs(a.Item2 - b.Item2) < 0.01f;
-        public int GetHashCode((float, float) v) => 0;
-    }
-
-    private sealed class Tolerance : IEqualityComparer<(float, float, float)>
-    {
-        public bool Equals((float, float, float) a, (float, float, float) b) => Mathf.Abs(a.Item1 - b.Item1) < 0.01f && Mathf.Abs(a.Item2 - b.Item2) < 0.01f && Mathf.Abs(a.Item3 - b.Item3) < 0.01f;
-        public int GetHashCode((float, float, float) v) => 0;
     }
 }
