@@ -71,7 +71,8 @@ public sealed class Game
     {
         ProcessStartInfo start = new("dotnet", $"\"{Path.Combine(Bin, "example.dll")}\" \"{root}\"") { RedirectStandardOutput = true, RedirectStandardError = true };
         using Process process = Process.Start(start);
-        string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+        System.Threading.Tasks.Task<string> error = process.StandardError.ReadToEndAsync();
+        string output = process.StandardOutput.ReadToEnd() + error.Result;
         process.WaitForExit();
         Assert.True(process.ExitCode == 0, output);
         return output;

@@ -30,6 +30,12 @@ public class RecallTests : IDisposable
         Host.SetKey(KeyCode.Mouse2, false);
         Host.Run(1.5f);
         spawned.ForEach(Object.Destroy);
+        // A failed test may leave its axe lying; the recall forgets a drop that is gone.
+        foreach (ItemDrop drop in Object.FindObjectsOfType<ItemDrop>().Where(d => d.name.StartsWith(Axe)))
+        {
+            ZNetScene.instance.Destroy(drop.gameObject);
+        }
+        Host.Frame();
         P.UnequipAllItems();
         P.GetInventory().m_inventory.Clear();
         P.GetSkills().m_levels.Clear();
@@ -106,14 +112,18 @@ public class RecallTests : IDisposable
         try
         {
             Press();
-            Host.Run(0.4f);
-            Projectile flying = Object.FindObjectsOfType<Projectile>().Single(p => p.name.StartsWith("potato_kraken_axe_projectile"));
+            Projectile flying = null;
+            for (int frame = 0; frame < 50 && !flying; frame++)
+            {
+                Host.Frame();
+                flying = Object.FindObjectsOfType<Projectile>().FirstOrDefault(p => p.m_spawnItem?.m_dropPrefab.name == Axe);
+            }
             float thrown = Time.time;
-            while (flying)
+            for (int frame = 0; frame < 150 && flying; frame++)
             {
                 Host.Frame();
             }
-            Assert.InRange(Time.time - thrown, 1.6f, 1.8f);
+            Assert.InRange(Time.time - thrown, 1.68f, 1.76f);
             Assert.False(Lying());
             Vector3 turn = Object.FindObjectsOfType<Transform>().Single(t => t.name == "BelvoTec return").position;
             GameObject troll = GameHost.Spawn("Troll", Vector3.Lerp(turn, Vector3.zero, 0.5f) + Vector3.down);
