@@ -36,12 +36,9 @@ public sealed class ArcheryTests : IDisposable
         {
             Settings[i].BoxedValue = saved[i];
         }
-        P.UnequipAllItems();
-        P.GetInventory().GetAllItems().Clear();
+        Game.ResetPlayer();
         P.m_currentStation = null;
         P.GetSkills().SetSkillLevel(Skills.SkillType.Bows, bowSkill);
-        P.transform.SetPositionAndRotation(Vector3.zero, Quaternion.identity);
-        P.m_stamina = P.GetMaxStamina();
         P.GetComponent<ZSyncAnimation>().m_triggers.Clear();
         foreach (Object o in New<Projectile>().Concat<Object>(New<ItemDrop>()))
         {

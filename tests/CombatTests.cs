@@ -35,15 +35,11 @@ public class CombatTests : IDisposable
         }
         Host.Run(1.5f);
         spawned.ForEach(Object.Destroy);
-        P.UnequipAllItems();
-        P.GetInventory().m_inventory.Clear();
         P.ClearActionQueue();
         Plugin.CreatureLevels.Value = levels;
         Plugin.ChampionsOn.Value = champions;
         P.m_dead = false;
-        P.SetHealth(P.GetMaxHealth());
-        P.m_stamina = P.m_maxStamina;
-        P.transform.position = Vector3.zero;
+        Game.ResetPlayer();
         Host.Frame();
     }
 

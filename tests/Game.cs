@@ -46,6 +46,16 @@ public sealed class Game
         return item;
     }
 
+    /// <summary>Empties the local player's hands and inventory, fills its health and stamina and puts it back at the origin.</summary>
+    public static void ResetPlayer()
+    {
+        Player.UnequipAllItems();
+        Player.GetInventory().GetAllItems().Clear();
+        Player.SetHealth(Player.GetMaxHealth());
+        Player.m_stamina = Player.GetMaxStamina();
+        Player.transform.SetPositionAndRotation(Vector3.zero, Quaternion.identity);
+    }
+
     /// <summary>Lays out a BepInEx folder with Jotunn, BelvoTec and its assets, and the named mod stand-ins.</summary>
     public static void Install(string root, params string[] mods)
     {

@@ -26,16 +26,12 @@ public sealed class QuiverTests : IDisposable
         Host.Run(0.5f);
         (Plugin.QuiverPlacement.Value, Plugin.QuiverSize.Value, Quivers.Slots.Active) = (place, size, true);
         P.m_actionQueue.Clear();
-        P.UnequipAllItems();
-        Inv.GetAllItems().Clear();
+        Game.ResetPlayer();
         Inv.m_onChanged = null;
         foreach (Component c in Object.FindObjectsOfType<Character>().Concat<Component>(Object.FindObjectsOfType<ItemDrop>()).Concat(Object.FindObjectsOfType<Projectile>()).Where(c => !before.Contains(c)))
         {
             Object.Destroy(c.gameObject);
         }
-        P.m_stamina = P.GetMaxStamina();
-        P.SetHealth(P.GetMaxHealth());
-        P.transform.SetPositionAndRotation(Vector3.zero, Quaternion.identity);
         Host.Run(0.3f);
     }
 

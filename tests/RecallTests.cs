@@ -36,13 +36,10 @@ public class RecallTests : IDisposable
             ZNetScene.instance.Destroy(drop.gameObject);
         }
         Host.Frame();
-        P.UnequipAllItems();
-        P.GetInventory().m_inventory.Clear();
+        Game.ResetPlayer();
         P.GetSkills().m_levels.Clear();
         Plugin.CreatureLevels.Value = levels;
         Plugin.ChampionsOn.Value = champions;
-        P.m_stamina = P.m_maxStamina;
-        P.transform.position = Vector3.zero;
         Host.Frame();
     }
 

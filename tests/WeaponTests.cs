@@ -35,8 +35,7 @@ public class WeaponTests : IDisposable
         {
             UnityEngine.Object.Destroy(go);
         }
-        P.UnequipAllItems();
-        P.GetInventory().m_inventory.Clear();
+        Game.ResetPlayer();
         P.GetSkills().m_levels.Clear();
         foreach (var pair in skills)
         {
@@ -44,10 +43,6 @@ public class WeaponTests : IDisposable
         }
         Plugin.CreatureLevels.Value = levels;
         Plugin.ChampionsOn.Value = champions;
-        P.m_stamina = P.m_maxStamina;
-        P.SetHealth(P.GetMaxHealth());
-        P.transform.position = Vector3.zero;
-        P.transform.rotation = Quaternion.identity;
         Host.Frame();
     }
 
