@@ -371,10 +371,10 @@ namespace BelvoTec
 
             private void Update()
             {
-                if (!On) return;
-                // Waiting spawns are checked every frame; modifiers and healing only once a
-                // second.
+                // Waiting spawns are checked every frame, even while off, so they are dropped;
+                // modifiers and healing only once a second.
                 if (waiting.Count > 0) CheckWaiting();
+                if (!On) return;
                 if (Time.time < nextSecond) return;
                 nextSecond = Time.time + 1f;
                 foreach (Character c in Character.GetAllCharacters())

@@ -423,10 +423,10 @@ namespace BelvoTec
 				}
 			}
 
-			private static void Postfix(bool __result)
+			private static void Postfix(Humanoid __instance, bool __result)
 			{
-				// The attack started, so the grace period ends.
-				if (__result)
+				// The local player's attack started, so the grace period ends.
+				if (__result && __instance == Player.m_localPlayer)
 				{
 					interruptUntil = -1;
 				}

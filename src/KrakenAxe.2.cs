@@ -211,7 +211,7 @@ namespace BelvoTec
             // The chop is a separate copy of the Iron Axe's secondary attack, made before the
             // shared secondary is replaced by the throw. Without that order, both fields would
             // point at the throw.
-            axeSpecial.m_attackStamina = KrakenAxe.ThrowSpeed;
+            axeSpecial.m_attackStamina = 32f;
             // The Bronze Spear's throw, with the axe's projectile.
             throwAttack = PrefabManager.Cache.GetPrefab<GameObject>("SpearBronze").GetComponent<ItemDrop>().m_itemData.m_shared.m_secondaryAttack.Clone();
             throwAttack.m_attackProjectile = projectile;

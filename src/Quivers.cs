@@ -547,16 +547,15 @@ namespace BelvoTec
                 {
                     ItemDrop.ItemData arrow = Item(ArrowId + (i + 1).ToString());
                     if (arrow == null) continue;
-                    // The count is read before the arrows leave the slot, for the drop below.
-                    int stack = arrow.m_stack;
                     // Removed and added again, the arrows land in a free cell of the grid rather
                     // than in their slot.
                     inv.RemoveItem(arrow);
                     if (!inv.AddItem(arrow))
                     {
-                        // The drop point is a metre in front of the player and a metre up.
+                        // What the grid's stacks couldn't take is left on the item. The drop point
+                        // is a metre in front of the player and a metre up.
                         Vector3 at = player.transform.position + player.transform.forward + Vector3.up;
-                        ItemDrop.DropItem(arrow, stack, at, Quaternion.identity);
+                        ItemDrop.DropItem(arrow, arrow.m_stack, at, Quaternion.identity);
                         player.Message(MessageHud.MessageType.Center, "Inventory full: arrows from the quiver dropped");
                     }
                 }

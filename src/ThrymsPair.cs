@@ -1033,8 +1033,8 @@ namespace BelvoTec
             {
                 if (!player || !Kept.TryGetValue(player, out var keep) || PairShown()) return;
                 // Within 0.5 s of a draw or sheathe press, the override stays on, so a quick
-                // redraw finds it still on the animator and reuses it. Update calls this again
-                // until the window passes.
+                // redraw finds it still on the animator and reuses it. Update, or ReleaseLater once
+                // this component is gone, calls this again until the window passes.
                 if (Drawn.TryGetValue(player, out float t) && Time.time - t < KeepAfterR) return;
                 Kept.Remove(player);
                 var animator = AnimatorOf(player);
@@ -1076,6 +1076,18 @@ namespace BelvoTec
                 if (glideAxe) Destroy(glideAxe);
                 if (glideHammer) Destroy(glideHammer);
                 Release();
+                // Within the redraw window Release leaves the override on; with this component
+                // gone, the player's coroutine tries again, as Update would.
+                if (player && player.isActiveAndEnabled) player.StartCoroutine(ReleaseLater());
+            }
+
+            private System.Collections.IEnumerator ReleaseLater()
+            {
+                while (player && Kept.ContainsKey(player) && !PairShown())
+                {
+                    yield return new WaitForSeconds(KeepAfterR);
+                    Release();
+                }
             }
         }
 

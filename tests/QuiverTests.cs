@@ -187,8 +187,12 @@ public sealed class QuiverTests : IDisposable
         Assert.Null(Slot("PotatoQuiverArrows6").Item);
         Assert.True(Inv.ContainsItem(arrows) && arrows.m_gridPos.y < Inv.GetHeight());
 
-        // With no quiver worn every arrow slot closes; with the grid full the arrows fall in front of the player.
+        // With no quiver worn every arrow slot closes; with the grid full the arrows that the stack in it
+        // can't take fall in front of the player.
         Assert.True(Slot("PotatoQuiverArrows2").Put(arrows));
+        ItemDrop.ItemData stacked = arrows.Clone();
+        stacked.m_stack = stacked.m_shared.m_maxStackSize - 10;
+        Assert.True(Inv.AddItem(stacked, Inv.FindEmptySlot()));
         while (Inv.HaveEmptySlot())
         {
             Game.Give("Hammer");
@@ -196,8 +200,9 @@ public sealed class QuiverTests : IDisposable
         Inv.RemoveItem(Slot().Item);
         Host.Run(0.3f);
         Assert.False(Inv.ContainsItem(arrows));
+        Assert.Equal(stacked.m_shared.m_maxStackSize, stacked.m_stack);
         ItemDrop dropped = Object.FindObjectsOfType<ItemDrop>().Single(d => !before.Contains(d));
-        Assert.Equal(("ArrowWood", 50), (dropped.m_itemData.m_dropPrefab.name, dropped.m_itemData.m_stack));
+        Assert.Equal(("ArrowWood", 40), (dropped.m_itemData.m_dropPrefab.name, dropped.m_itemData.m_stack));
         Assert.Equal("Inventory full: arrows from the quiver dropped", MessageHud.instance.m_messages.Last());
     }
 

@@ -197,9 +197,7 @@ public class Inventory
     public bool AddItem(ItemDrop.ItemData item)
     {
         if (item == null || m_inventory.Contains(item)) return false;
-        int room = HaveEmptySlot() ? item.m_shared.m_maxStackSize : 0;
-        foreach (ItemDrop.ItemData s in m_inventory) if (Stacks(s, item)) room += Mathf.Max(0, s.m_shared.m_maxStackSize - s.m_stack);
-        if (room < item.m_stack) return false;
+        // What fits merges into stacks of the same item; the rest takes a free cell, or stays with the item when none is left.
         foreach (ItemDrop.ItemData s in m_inventory)
         {
             if (item.m_stack == 0 || !Stacks(s, item)) continue;
@@ -207,13 +205,14 @@ public class Inventory
             s.m_stack += move;
             item.m_stack -= move;
         }
-        if (item.m_stack > 0)
+        bool placed = item.m_stack == 0 || HaveEmptySlot();
+        if (item.m_stack > 0 && placed)
         {
             item.m_gridPos = FindEmptySlot();
             m_inventory.Add(item);
         }
         Changed();
-        return true;
+        return placed;
     }
 
     public bool AddItem(ItemDrop.ItemData item, Vector2i pos)
