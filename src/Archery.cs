@@ -350,8 +350,9 @@ namespace BelvoTec
                         // Reading material gives this renderer its own copy, so the prefab's
                         // shared material isn't blackened. The copy goes once the arrow can no
                         // longer be there: its flight and its stay.
-                        body.material.color = Color.black;
-                        UnityEngine.Object.Destroy(body.material, __instance.m_ttl + __instance.m_stayTTL);
+                        Material copy = body.material;
+                        copy.color = Color.black;
+                        UnityEngine.Object.Destroy(copy, __instance.m_ttl + __instance.m_stayTTL);
                     }
                 }
             }
