@@ -667,22 +667,22 @@ namespace BelvoTec
                     return null;
                 }
                 GameObject root = new GameObject("BelvoTec nocked arrow");
-                GameObject fix = new GameObject("arrow");
-                fix.transform.SetParent(root.transform, false);
+                GameObject inner = new GameObject("arrow");
+                inner.transform.SetParent(root.transform, false);
                 string drop = ammo.m_dropPrefab ? ammo.m_dropPrefab.name : "";
                 if (drop == "ArrowCarapace" || drop == "BoltCarapace")
                 {
-                    fix.transform.localRotation = Quaternion.Euler(0f, 180f, 0f);
+                    inner.transform.localRotation = Quaternion.Euler(0f, 180f, 0f);
                 }
                 // Only the prefab's children are copied. Components on the prefab's root are not.
                 foreach (Transform child in prefab.transform)
                 {
-                    LooksOnly(UnityEngine.Object.Instantiate(child.gameObject, fix.transform, false));
+                    LooksOnly(UnityEngine.Object.Instantiate(child.gameObject, inner.transform, false));
                 }
                 // Nock measures in root space after the half turn, so subtracting it puts the nock
                 // on the root. With bounds from -0.1 to 0.7 along z, the inner object moves 0.1
                 // forward and is centred on x and y.
-                fix.transform.localPosition -= Nock(root);
+                inner.transform.localPosition -= Nock(root);
                 return root;
             }
 
@@ -692,8 +692,7 @@ namespace BelvoTec
                 // Prefab children may be inactive, so the copy is switched on and inactive
                 // descendants are included below.
                 go.SetActive(true);
-                Component[] all = go.GetComponentsInChildren<Component>(true);
-                foreach (Component c in all)
+                foreach (Component c in go.GetComponentsInChildren<Component>(true))
                 {
                     // Mesh filters stay because Nock reads their meshes.
                     if (c is Transform || c is MeshFilter || c is MeshRenderer || c is SkinnedMeshRenderer
@@ -705,13 +704,13 @@ namespace BelvoTec
                     {
                         particles.Play(true);
                     }
-                    else if (c is Collider hit)
+                    else if (c is Collider collider)
                     {
                         // Disabled first, because Destroy is deferred to the end of the frame
                         // while disabling takes effect now. The rigidbody below is stilled the
                         // same way.
-                        hit.enabled = false;
-                        UnityEngine.Object.Destroy(hit);
+                        collider.enabled = false;
+                        UnityEngine.Object.Destroy(collider);
                     }
                     else if (c is Rigidbody body)
                     {
@@ -736,8 +735,7 @@ namespace BelvoTec
                 bool any = false;
                 Vector3 min = Vector3.zero, max = Vector3.zero;
                 Matrix4x4 toRoot = root.transform.worldToLocalMatrix;
-                Renderer[] renderers = root.GetComponentsInChildren<Renderer>(true);
-                foreach (Renderer r in renderers)
+                foreach (Renderer r in root.GetComponentsInChildren<Renderer>(true))
                 {
                     Mesh mesh = r is MeshRenderer ? r.GetComponent<MeshFilter>()?.sharedMesh
                         : (r as SkinnedMeshRenderer)?.sharedMesh;
@@ -1206,8 +1204,7 @@ namespace BelvoTec
             {
                 try
                 {
-                    bool blocked = Crouched.OnFire(__instance, name);
-                    return !blocked;
+                    return !Crouched.OnFire(__instance, name);
                 }
                 catch (Exception e)
                 {
@@ -1471,7 +1468,7 @@ namespace BelvoTec
                 float peak = 0f;
                 for (int i = 0; i < length; i++)
                 {
-                    float t = (float)i / (float)length;
+                    float t = (float)i / length;
                     float white = (float)(noise.NextDouble() * 2d - 1d);
                     float cutoff = breathingIn ? Mathf.Lerp(0.16f, 0.32f, t) : Mathf.Lerp(0.3f, 0.14f, t);
                     // Two one-pole filters: low follows the noise at the cutoff rate and lower

@@ -48,9 +48,9 @@ internal static class BowRelease
 		}
 		// releaseBy is -1 when no release waits; otherwise it is the time by which the release
 		// goes through.
-		bool held = releaseBy >= 0f;
+		bool queued = releaseBy >= 0f;
 		// Still drawing, and no release waiting.
-		if (!held && __state.AttackHeld)
+		if (!queued && __state.AttackHeld)
 		{
 			return;
 		}
@@ -59,9 +59,9 @@ internal static class BowRelease
 		{
 			// A release at 5.0 s is held until 6.0 s, then goes through even if the attack still
 			// runs.
-			if (!held || Time.time < releaseBy)
+			if (!queued || Time.time < releaseBy)
 			{
-				if (!held)
+				if (!queued)
 				{
 					releaseBy = Time.time + MaxWait;
 				}
@@ -74,7 +74,7 @@ internal static class BowRelease
 		// The button is shown as let go so the game fires. The current attack is noted so a new
 		// one can be told apart afterwards.
 		Bows.AttackHold.Invoke(__instance) = false;
-		__state.QueuedRelease = held;
+		__state.QueuedRelease = queued;
 		__state.PreviousAttack = Bows.CurrentAttack.Invoke(__instance);
 	}
 
