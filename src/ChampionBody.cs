@@ -76,7 +76,7 @@ namespace BelvoTec
             internal int size;
             internal float grow;              // how much the bounds grow
             internal Texture2D glowMap;
-            internal Material straw;
+            internal Material strawMaterial;
             internal readonly Dictionary<Champions.Element, Material> materials =
                 new Dictionary<Champions.Element, Material>();
             internal readonly Dictionary<Champions.Element, Material> eyes =
@@ -247,15 +247,15 @@ namespace BelvoTec
                     // triangle index count and the bone count, then the bounds growth. Bone names
                     // and bind matrices follow, one of each per bone.
                     int n = r.ReadInt32(), t = r.ReadInt32(),
-                        m = r.ReadInt32(), parts = r.ReadInt32();
+                        m = r.ReadInt32(), boneCount = r.ReadInt32();
                     data.grow = r.ReadSingle();
-                    data.bones = new string[parts];
-                    for (int k = 0; k < parts; k++) data.bones[k] = r.ReadString();
-                    data.bind = ReadMatrices(r, parts);
+                    data.bones = new string[boneCount];
+                    for (int k = 0; k < boneCount; k++) data.bones[k] = r.ReadString();
+                    data.bind = ReadMatrices(r, boneCount);
 
                     // Positions come first, then normals. The normals are shared with the corpse
                     // mesh, which brings only its own positions and weights.
-                    Vector3[] rest = ReadVectors(r, n), same = ReadVectors(r, n);
+                    Vector3[] rest = ReadVectors(r, n), normals = ReadVectors(r, n);
                     var uvs = new Vector2[n];
                     for (int k = 0; k < n; k++)
                         uvs[k] = new Vector2(r.ReadSingle(), r.ReadSingle());
@@ -264,41 +264,41 @@ namespace BelvoTec
                     var eyeTris = new int[m];
                     for (int k = 0; k < m; k++) eyeTris[k] = r.ReadInt32();
                     BoneWeight[] weights = ReadWeights(r, n);
-                    data.mesh = MakeMesh(file, rest, same, uvs, tris, eyeTris,
+                    data.mesh = MakeMesh(file, rest, normals, uvs, tris, eyeTris,
                                         weights, data.bind);
 
                     // The corpse: its own bones and positions, the same
                     // normals, uvs and triangles.
-                    int cp = r.ReadInt32();
-                    data.corpseBones = new string[cp];
-                    for (int k = 0; k < cp; k++) data.corpseBones[k] = r.ReadString();
-                    data.corpseBind = ReadMatrices(r, cp);
+                    int corpseBoneCount = r.ReadInt32();
+                    data.corpseBones = new string[corpseBoneCount];
+                    for (int k = 0; k < corpseBoneCount; k++) data.corpseBones[k] = r.ReadString();
+                    data.corpseBind = ReadMatrices(r, corpseBoneCount);
                     Vector3[] corpse = ReadVectors(r, n);
-                    BoneWeight[] cw = ReadWeights(r, n);
+                    BoneWeight[] corpseWeights = ReadWeights(r, n);
                     data.corpseMesh = MakeMesh(file + "_corpse",
-                                              corpse, same, uvs,
+                                              corpse, normals, uvs,
                                               tris, data.kind.straw ? eyeTris : null,
-                                              cw, data.corpseBind);
+                                              corpseWeights, data.corpseBind);
 
-                    // The paint, the mask and the normal map each hold size * body pixels: four
+                    // The paint, the mask and the normal map each hold size * rows pixels: four
                     // bytes a pixel for the paint and the normal map, one for the mask. Texture
                     // makes a square of size by size from them.
-                    int size = r.ReadInt32(), body = r.ReadInt32();
+                    int size = r.ReadInt32(), rows = r.ReadInt32();
                     data.size = size;
-                    byte[] px = r.ReadBytes(size * body * 4);
-                    data.colour = new Color32[size * body];
-                    for (int k = 0; k < size * body; k++)
+                    byte[] px = r.ReadBytes(size * rows * 4);
+                    data.colour = new Color32[size * rows];
+                    for (int k = 0; k < size * rows; k++)
                         data.colour[k] = new Color32(px[k*4], px[k*4+1],
                                                     px[k*4+2], px[k*4+3]);
-                    data.mask = r.ReadBytes(size * body);
-                    byte[] engineered = r.ReadBytes(size * body * 4);
-                    var engR = new Color32[size * body];
-                    for (int k = 0; k < size * body; k++)
-                        engR[k] = new Color32(engineered[k*4], engineered[k*4+1],
-                                             engineered[k*4+2], engineered[k*4+3]);
+                    data.mask = r.ReadBytes(size * rows);
+                    byte[] normalBytes = r.ReadBytes(size * rows * 4);
+                    var normalPixels = new Color32[size * rows];
+                    for (int k = 0; k < size * rows; k++)
+                        normalPixels[k] = new Color32(normalBytes[k*4], normalBytes[k*4+1],
+                                                      normalBytes[k*4+2], normalBytes[k*4+3]);
                     // Read as linear so the normal data isn't treated as sRGB colour.
                     data.normalMap = Texture(file + "_normal", size,
-                                             engR, linear: true);
+                                             normalPixels, linear: true);
                 }
             }
             catch (Exception e)
@@ -310,13 +310,13 @@ namespace BelvoTec
             // The glow map is the mask in grey: 255 glows fully, 0 not at all, and values between
             // glow in proportion. It is built after the file is closed, from the mask already in
             // memory.
-            var eyes = new Color32[data.mask.Length];
-            for (int k = 0; k < eyes.Length; k++)
+            var glow = new Color32[data.mask.Length];
+            for (int k = 0; k < glow.Length; k++)
             {
                 byte v = data.mask[k];
-                eyes[k] = new Color32(v, v, v, 255);
+                glow[k] = new Color32(v, v, v, 255);
             }
-            data.glowMap = Texture(file + "_glow", data.size, eyes);
+            data.glowMap = Texture(file + "_glow", data.size, glow);
             // Only a fully read body replaces the null placed at the start.
             loaded[file] = data;
             return data;
@@ -462,12 +462,12 @@ namespace BelvoTec
         {
             // There is one straw material per body, shared by every element, and it is never
             // tinted.
-            if (data.straw) return data.straw;
+            if (data.strawMaterial) return data.strawMaterial;
             var m = new Material(source) { name = "BelvoTec_straw" };
             // Any of these the source shader has are set to zero; the others are skipped.
             foreach (var p in new[] { "_Hue", "_Saturation", "_Value" })
                 if (m.HasProperty(p)) m.SetFloat(p, 0f);
-            return data.straw = m;
+            return data.strawMaterial = m;
         }
 
         private static Material MaterialFor(Data data, Material source,
@@ -655,7 +655,7 @@ namespace BelvoTec
             // The club, worn on the right-hand item in place of its log.
             internal GameObject club;
             internal Transform clubEnd;       // the club's end
-            internal readonly List<Renderer> log = new List<Renderer>();
+            internal readonly List<Renderer> hiddenLogs = new List<Renderer>();
             /// <summary>
             /// Stays -1 until a log is found, and is kept across re-arms.
             /// </summary>
@@ -872,7 +872,7 @@ namespace BelvoTec
             if (worn.palm) UnityEngine.Object.Destroy(worn.palm.gameObject);
             if (worn.club) UnityEngine.Object.Destroy(worn.club);
             // The logs hidden under the club are shown again.
-            foreach (var r in worn.log)
+            foreach (var r in worn.hiddenLogs)
                 if (r) r.enabled = true;
             UnityEngine.Object.Destroy(worn);
         }
@@ -904,44 +904,43 @@ namespace BelvoTec
                 return px;
             }
 
-            // Here loaded is the local club, not the static body cache of the same name.
-            ClubData loaded;
-            if (clubs.TryGetValue(name, out loaded)) return loaded;
+            ClubData club;
+            if (clubs.TryGetValue(name, out club)) return club;
             // As with bodies, a failed club is cached as null and not tried again.
             clubs[name] = null;
             try
             {
                 var mesh = Assets.LoadMesh(name);
                 Color32[] colour = Pixels(name + "_d.png");
-                Color32[] engineered = Pixels(name + "_e.png");
+                Color32[] maskPixels = Pixels(name + "_e.png");
                 // The paint must be square and the same size as the mask image; 262144 pixels, for
                 // example, give a size of 512.
                 int size = Mathf.RoundToInt(Mathf.Sqrt(colour.Length));
-                if (!mesh || size * size != colour.Length || engineered.Length != colour.Length)
+                if (!mesh || size * size != colour.Length || maskPixels.Length != colour.Length)
                     throw new IOException("mesh or textures missing or not square");
-                loaded = new ClubData
+                club = new ClubData
                 {
                     mesh = mesh, colour = colour, size = size,
-                    mask = new byte[engineered.Length],
+                    mask = new byte[maskPixels.Length],
                 };
-                var masked = new Color32[engineered.Length];
-                for (int k = 0; k < engineered.Length; k++)
+                var masked = new Color32[maskPixels.Length];
+                for (int k = 0; k < maskPixels.Length; k++)
                 {
                     // Club masks are only on or off: a red of 128 or more counts as masked, so the
                     // club's glow has no grey steps.
-                    byte v = engineered[k].r >= 128 ? (byte)255 : (byte)0;
-                    loaded.mask[k] = v;
+                    byte v = maskPixels[k].r >= 128 ? (byte)255 : (byte)0;
+                    club.mask[k] = v;
                     masked[k] = new Color32(v, v, v, 255);
                 }
-                loaded.glowMap = Texture(name + "_glow", size, masked);
-                clubs[name] = loaded;
+                club.glowMap = Texture(name + "_glow", size, masked);
+                clubs[name] = club;
             }
             catch (Exception e)
             {
                 Plugin.Log.LogWarning("[Champion] couldn't load the club " + name + ": "
                     + e.Message + "; the game's own weapon stays.");
             }
-            return loaded;
+            return club;
         }
 
         private static Material ClubMaterial(ClubData club, Material source,
@@ -1066,16 +1065,16 @@ namespace BelvoTec
                 ? ObjectDB.instance.GetItemPrefab(RightItemHash.Invoke(visEq))
                 : null;
             // Only an item the kind's club belongs on carries it.
-            Transform panel = null;
+            Transform holder = null;
             if (rightItem && rightPrefab
                 && Array.IndexOf(worn.data.kind.clubItems, rightPrefab.name) >= 0)
-                panel = rightItem.transform;
+                holder = rightItem.transform;
 
             // Renderers of an item instance that has since been destroyed are dropped.
-            worn.log.RemoveAll(r => !r);
+            worn.hiddenLogs.RemoveAll(r => !r);
 
             // With no fitting item, the club is destroyed along with its end transform.
-            if (!panel)
+            if (!holder)
             {
                 if (worn.club) { UnityEngine.Object.Destroy(worn.club); worn.club = null; }
                 return;
@@ -1084,9 +1083,9 @@ namespace BelvoTec
             bool moved = false;
             // A club left on an older item instance is moved onto the new one, and the new item's
             // log is hidden again below.
-            if (worn.club && worn.club.transform.parent != panel)
+            if (worn.club && worn.club.transform.parent != holder)
             {
-                worn.club.transform.SetParent(panel, false);
+                worn.club.transform.SetParent(holder, false);
                 worn.club.transform.localPosition = Vector3.zero;
                 worn.club.transform.localRotation = Quaternion.identity;
                 moved = true;
@@ -1100,14 +1099,14 @@ namespace BelvoTec
                 if (club == null || !worn.source) return;
 
                 var group = new GameObject("BelvoTec_Club");
-                group.transform.SetParent(panel, false);
+                group.transform.SetParent(holder, false);
                 group.transform.localPosition = Vector3.zero;
                 group.transform.localRotation = Quaternion.identity;
                 group.AddComponent<MeshFilter>().sharedMesh = club.mesh;
-                Renderer part = group.AddComponent<MeshRenderer>();
-                part.sharedMaterial = ClubMaterial(club, worn.source, worn.element,
-                                                  worn.data.kind.club);
-                part.shadowCastingMode =
+                Renderer clubRenderer = group.AddComponent<MeshRenderer>();
+                clubRenderer.sharedMaterial = ClubMaterial(club, worn.source, worn.element,
+                                                          worn.data.kind.club);
+                clubRenderer.shadowCastingMode =
                     UnityEngine.Rendering.ShadowCastingMode.On;
 
                 var end = new GameObject("BelvoTec_ClubEnd").transform;
@@ -1133,13 +1132,13 @@ namespace BelvoTec
                             if (m.enabled)
                             {
                                 m.enabled = false;
-                                worn.log.Add(m);
+                                worn.hiddenLogs.Add(m);
                             }
                         }
                 worn.club.layer = worn.clubLayer >= 0
                     ? worn.clubLayer
                     : worn.body ? worn.body.gameObject.layer
-                                : panel.gameObject.layer;
+                                : holder.gameObject.layer;
             }
 
             // The club keeps the size it has on the prefab's own hand,
@@ -1148,10 +1147,10 @@ namespace BelvoTec
                 ? ZNetScene.instance.GetPrefab(Utils.GetPrefabName(worn.gameObject))
                 : null;
             VisEquipment visual = prefab ? prefab.GetComponent<VisEquipment>() : null;
-            float at = visual && visual.m_rightHand
+            float prefabHand = visual && visual.m_rightHand
                 ? visual.m_rightHand.lossyScale.x : 0f;
-            float want = at > 0f && visEq.m_rightHand
-                ? visEq.m_rightHand.lossyScale.x / at : 1f;
+            float want = prefabHand > 0f && visEq.m_rightHand
+                ? visEq.m_rightHand.lossyScale.x / prefabHand : 1f;
             float have = worn.club.transform.parent.lossyScale.x;
             if (have > 0f)
             {

@@ -229,8 +229,8 @@ internal static class Champions
         };
         // Only a start effect that carries particles is taken.
         var variant = element is Element.Poison or Element.Spirit ? 2 : 0;
-        var look = ObjectDB.instance ? ObjectDB.instance.GetStatusEffect(gameName.GetStableHashCode()) : null;
-        var source = look?.m_startEffects?.m_effectPrefabs?.FirstOrDefault(d =>
+        var statusEffect = ObjectDB.instance ? ObjectDB.instance.GetStatusEffect(gameName.GetStableHashCode()) : null;
+        var source = statusEffect?.m_startEffects?.m_effectPrefabs?.FirstOrDefault(d =>
             d != null && d.m_enabled && d.m_prefab
             && (d.m_variant < 0 || d.m_variant == variant)
             && d.m_prefab.GetComponentInChildren<ParticleSystem>(true));
@@ -266,7 +266,7 @@ internal static class Champions
         }
 
         // A spirit champion's look is repainted to its own hue.
-        string spiritRead = element == Element.Spirit ? ", " + Rehue(copy, ChampionBody.HueOf(element)) : "";
+        string rehueSummary = element == Element.Spirit ? ", " + Rehue(copy, ChampionBody.HueOf(element)) : "";
 
         templates[element] = copy;
         return copy;
@@ -282,16 +282,16 @@ internal static class Champions
 
         Color Turn(Color c)
         {
-            Color.RGBToHSV(c, out float hc, out float sc2, out float vc);
+            Color.RGBToHSV(c, out float hc, out float sc, out float vc);
             // Example: pure white has saturation 0 and is left as it is; an orange at saturation
             // 0.9 comes back at 0.8 in the new hue.
-            if (sc2 < RehueFrom || vc < 0.05f) return c;
+            if (sc < RehueFrom || vc < 0.05f) return c;
             // HDR is on so a value above one, as in a glowing colour, is kept rather than clamped.
-            var it = Color.HSVToRGB(hue, Mathf.Min(sc2, RehueSaturation), vc, true);
+            var turned = Color.HSVToRGB(hue, Mathf.Min(sc, RehueSaturation), vc, true);
             // Alpha does not survive the trip through HSV, so it is put back.
-            it.a = c.a;
+            turned.a = c.a;
             colours++;
-            return it;
+            return turned;
         }
 
         Gradient TurnGradient(Gradient g)
@@ -344,18 +344,18 @@ internal static class Champions
                 if (!copies.TryGetValue(source, out var recoloured))
                 {
                     recoloured = null;
-                    bool recolouredCopy = false;
+                    bool copied = false;
                     foreach (var prop in new[] { "_Color", "_TintColor", "_EmissionColor" })
                     {
                         if (!source.HasProperty(prop)) continue;
                         var before = source.GetColor(prop);
                         // The colour counter doubles as a change test, so these material colours
                         // are counted in the summary too.
-                        int timesChanged = colours;
+                        int countBefore = colours;
                         var after = Turn(before);
                         // Only where the repaint actually moved this colour.
-                        if (colours == timesChanged) continue;
-                        if (!recolouredCopy) { recoloured = new Material(source); cloned++; recolouredCopy = true; }
+                        if (colours == countBefore) continue;
+                        if (!copied) { recoloured = new Material(source); cloned++; copied = true; }
                         recoloured.SetColor(prop, after);
                     }
                     // A material with nothing to repaint is stored as null, so other renderers
@@ -383,9 +383,9 @@ internal static class Champions
 
     private static Sprite TrophyIcon(Character c)
     {
-        var drop = c.GetComponent<CharacterDrop>()?.m_drops;
-        if (drop == null) return null;
-        foreach (var d in drop)
+        var drops = c.GetComponent<CharacterDrop>()?.m_drops;
+        if (drops == null) return null;
+        foreach (var d in drops)
         {
             var item = d?.m_prefab ? d.m_prefab.GetComponent<ItemDrop>() : null;
             if (item && item.m_itemData.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Trophy) return item.m_itemData.GetIcon();
@@ -545,25 +545,25 @@ internal static class Champions
 
             // Alert is read from the synced record, whoever owns the creature.
             var zdo = Creatures.Zdo(character);
-            // This local shadows the field, which holds the previous tick's value, so the notice
-            // below fires only when alert turns on.
-            bool alerted = zdo?.GetBool(ZDOVars.s_alert, false) == true;
+            // The field alerted holds the previous tick's value, so the notice below fires only
+            // when alert turns on.
+            bool alertedNow = zdo?.GetBool(ZDOVars.s_alert, false) == true;
             // A warning from further off, before the champion has noticed anyone.
             if (Player.m_localPlayer && !character.IsTamed() && !character.IsDead())
             {
                 float distance = Vector3.Distance(Player.m_localPlayer.transform.position, transform.position);
                 // Warned within 90, reset only past 110, so a player standing near 90 is not
                 // warned over and over.
-                if (!warned && !alerted && distance < 90f) { warned = true; ChampionFx.Warn(character, element); }
+                if (!warned && !alertedNow && distance < 90f) { warned = true; ChampionFx.Warn(character, element); }
                 // A wider reset than the reach, so a player at the edge is not warned again and again.
                 else if (warned && distance > 110f) warned = false;
             }
 
-            if (alerted && !this.alerted && !character.IsTamed() && !character.IsDead()
+            if (alertedNow && !alerted && !character.IsTamed() && !character.IsDead()
                 && Player.m_localPlayer
                 && Vector3.Distance(Player.m_localPlayer.transform.position, transform.position) < 40.0f)
             { ChampionFx.Notice(character, element); }
-            this.alerted = alerted;
+            alerted = alertedNow;
 
             // The pin is kept only for a living, wild champion; death or taming removes it.
             Mark(!character.IsDead() && !character.IsTamed());
@@ -581,14 +581,14 @@ internal static class Champions
                     // Example: radius 1 gives a body effect of size 2, or 0.44 on a palm; the club
                     // end below gets 0.22.
                     float size = character.GetRadius() * 2f
-                        * ((bool)palm ? 0.22f : 1f);
+                        * (palm ? ChampionBody.PalmShare : 1f);
                     effect = Instantiate(template,
                         palm ? palm.position : character.GetCenterPoint(),
                         palm ? palm.rotation : transform.rotation);
                     effect.transform.localScale = new Vector3(size, size, size);
                     // The size was set before parenting and world position is kept, so the
                     // effect's world size does not scale with the grown body.
-                    effect.transform.SetParent((bool)palm ? palm : transform, true);
+                    effect.transform.SetParent(palm ? palm : transform, true);
                 }
             }
             else if (!wantEffects && effect) Destroy(effect);
@@ -600,7 +600,7 @@ internal static class Champions
                 GameObject template = Template(element);
                 if (template)
                 {
-                    float size = character.GetRadius() * 2f * 0.11f;
+                    float size = character.GetRadius() * 2f * ChampionBody.ClubEndShare;
                     endEffect = Instantiate(template, clubEnd.position, clubEnd.rotation);
                     endEffect.transform.localScale = new Vector3(size, size, size);
                     endEffect.transform.SetParent(clubEnd, true);
