@@ -65,9 +65,9 @@ namespace BelvoTec
 
         internal static void Register()
         {
-            var english = LocalizationManager.Instance.GetLocalization();
-            var en = "English";
-            english.AddTranslation(ref en, new System.Collections.Generic.Dictionary<string, string>
+            var lang = LocalizationManager.Instance.GetLocalization();
+            var english = "English";
+            lang.AddTranslation(ref english, new System.Collections.Generic.Dictionary<string, string>
             {
                 {"item_potato_kraken_axe", "Kraken Axe"},
                 {"item_potato_kraken_axe_description",
@@ -193,23 +193,23 @@ namespace BelvoTec
 
         private static void Setup(GameObject prefab, GameObject projectile)
         {
-            var item = prefab.GetComponent<ItemDrop>().m_itemData.m_shared;
+            var shared = prefab.GetComponent<ItemDrop>().m_itemData.m_shared;
             // LevelDamage scales all of these again by level: ×1.25 at quality 3 and ×1.5 at
             // quality 4.
-            item.m_damages = new HitData.DamageTypes {m_slash = 70f, m_chop = 60f, m_frost = 25f, m_spirit = 10f};
-            item.m_damagesPerLevel = new HitData.DamageTypes {m_slash = 5f, m_chop = 4f, m_frost = 3f, m_spirit = 1f};
-            item.m_maxDurability = 200f;
-            item.m_durabilityPerLevel = 50f;
-            item.m_blockPower = 30f;
-            item.m_attackForce = 60f;
-            item.m_toolTier = 3;
-            item.m_maxQuality = 4;
-            item.m_attack.m_attackStamina = 16f;
-            SetIcon(item);
+            shared.m_damages = new HitData.DamageTypes {m_slash = 70f, m_chop = 60f, m_frost = 25f, m_spirit = 10f};
+            shared.m_damagesPerLevel = new HitData.DamageTypes {m_slash = 5f, m_chop = 4f, m_frost = 3f, m_spirit = 1f};
+            shared.m_maxDurability = 200f;
+            shared.m_durabilityPerLevel = 50f;
+            shared.m_blockPower = 30f;
+            shared.m_attackForce = 60f;
+            shared.m_toolTier = 3;
+            shared.m_maxQuality = 4;
+            shared.m_attack.m_attackStamina = 16f;
+            SetIcon(shared);
 
             // Cloned from the iron axe's own secondary attack before the throw replaces it. The
             // chop keeps that animation, which the patches below use to tell it apart.
-            axeSpecial = item.m_secondaryAttack.Clone();
+            axeSpecial = shared.m_secondaryAttack.Clone();
             axeSpecial.m_attackStamina = 32f;
 
             // The bronze spear's throw supplies the animation; only its projectile, speed and
@@ -222,7 +222,7 @@ namespace BelvoTec
             throwAttack.m_projectileVelMin = ThrowSpeed;
             throwAttack.m_attackStamina = 18f;
             // The throw is the default. Attacks swaps in the chop when run is held.
-            item.m_secondaryAttack = throwAttack;
+            shared.m_secondaryAttack = throwAttack;
 
             var root = prefab.transform.Find("attach");
             var model = root.Find("Viking_Axe");
@@ -254,7 +254,7 @@ namespace BelvoTec
 
                 foreach (var lantern in glow.GetComponentsInChildren<Light>(true))
                 {
-                    lantern.transform.localPosition = new Vector3(0f, 0f, LightIntensity);
+                    lantern.transform.localPosition = new Vector3(0f, 0f, 0.6f);
                 }
             }
 
@@ -295,7 +295,7 @@ namespace BelvoTec
         {
             var go = new GameObject("frost light");
             go.transform.SetParent(parent, false);
-            go.transform.localPosition = new Vector3(0f, 0f, LightIntensity);
+            go.transform.localPosition = new Vector3(0f, 0f, 0.6f);
             var light = go.AddComponent<Light>();
             light.type = LightType.Point;
             light.color = new Color(0.48f, 0.8f, 1f);
@@ -308,23 +308,23 @@ namespace BelvoTec
 
         private static GameObject MakeProjectile()
         {
-            var projectile = PrefabManager.Instance.CreateClonedPrefab(ProjectileName, "bronzespear_projectile");
-            var spear = projectile.GetComponent<Projectile>();
-            spear.m_gravity = 1.5f;
+            var prefab = PrefabManager.Instance.CreateClonedPrefab(ProjectileName, "bronzespear_projectile");
+            var projectile = prefab.GetComponent<Projectile>();
+            projectile.m_gravity = 1.5f;
             // At 792° a second the axe makes 2.2 turns a second, about 3.7 turns over the 1.7 s
             // flight limit.
-            spear.m_rotateVisual = SpinPerSecond;
-            spear.m_rotateVisualY = 0f;
-            spear.m_rotateVisualZ = 0f;
-            if (spear.m_visual)
+            projectile.m_rotateVisual = SpinPerSecond;
+            projectile.m_rotateVisualY = 0f;
+            projectile.m_rotateVisualZ = 0f;
+            if (projectile.m_visual)
             {
                 // Removed at once, so the new visual takes its place before the prefab is
                 // registered.
-                UnityEngine.Object.DestroyImmediate(spear.m_visual);
+                UnityEngine.Object.DestroyImmediate(projectile.m_visual);
             }
 
             // The spear's own renderers are hidden; particles and trails stay.
-            foreach (var renderer in projectile.GetComponentsInChildren<Renderer>(true))
+            foreach (var renderer in prefab.GetComponentsInChildren<Renderer>(true))
             {
                 // This runs before the axe model is added below, so the new model's renderer is
                 // not hidden with the others.
@@ -334,11 +334,11 @@ namespace BelvoTec
                 }
             }
 
-            spear.m_visual = SpinningModel(projectile.transform, "kraken_visual");
+            projectile.m_visual = SpinningModel(prefab.transform, "kraken_visual");
             // The light sits on the visual, so it spins and travels with the axe.
-            AddFrostLight(spear.m_visual.transform);
-            PrefabManager.Instance.AddPrefab(projectile);
-            return projectile;
+            AddFrostLight(projectile.m_visual.transform);
+            PrefabManager.Instance.AddPrefab(prefab);
+            return prefab;
         }
 
         private static GameObject MakeIceBurst()
@@ -465,14 +465,14 @@ namespace BelvoTec
 
             // The mesh is turned 90° about Z and moved 0.45 back, so its balance point lies at the
             // holder's origin and the axe spins about it.
-            var yard = new GameObject(Model);
-            yard.transform.SetParent(root.transform, false);
-            yard.transform.localRotation = Quaternion.Euler(0f, 0f, 90f);
-            yard.transform.localPosition = new Vector3(0f, 0f, -BalanceZ);
-            yard.AddComponent<MeshFilter>().sharedMesh = mesh;
+            var model = new GameObject(Model);
+            model.transform.SetParent(root.transform, false);
+            model.transform.localRotation = Quaternion.Euler(0f, 0f, 90f);
+            model.transform.localPosition = new Vector3(0f, 0f, -BalanceZ);
+            model.AddComponent<MeshFilter>().sharedMesh = mesh;
             // Material() builds the material on first use. The mesh must already be loaded, or the
             // filter is empty.
-            yard.AddComponent<MeshRenderer>().sharedMaterial = Material();
+            model.AddComponent<MeshRenderer>().sharedMaterial = Material();
 
             root.transform.localRotation = Quaternion.Euler(-90f, 0f, 0f);
             return root;

@@ -15,9 +15,9 @@ namespace BelvoTec
 
         internal static void Register()
         {
-            var english = LocalizationManager.Instance.GetLocalization();
-            var en = "English";
-            english.AddTranslation(ref en, new Dictionary<string, string>
+            var lang = LocalizationManager.Instance.GetLocalization();
+            var english = "English";
+            lang.AddTranslation(ref english, new Dictionary<string, string>
             {
                 {"item_potato_rage_of_hanaq", "Rage of Hanaq"},
                 {"item_potato_rage_of_hanaq_description", "A heavy axe that hits hardest once it is fully upgraded."}

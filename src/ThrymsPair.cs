@@ -158,8 +158,8 @@ namespace BelvoTec
 
         private static Material MakeMaterial(string model)
         {
-            var model1 = PrefabManager.Cache.GetPrefab<GameObject>(MaterialFrom);
-            var shared = model1?.transform.Find("attach")?.GetComponentInChildren<MeshRenderer>(true)?.sharedMaterial;
+            var battleaxe = PrefabManager.Cache.GetPrefab<GameObject>(MaterialFrom);
+            var shared = battleaxe?.transform.Find("attach")?.GetComponentInChildren<MeshRenderer>(true)?.sharedMaterial;
             // A copy of the battleaxe's material keeps the game's shader and settings. Standard is
             // used only if that material can't be found.
             var m = shared ? new Material(shared) : new Material(Shader.Find("Standard"));
@@ -253,12 +253,12 @@ namespace BelvoTec
             if (trail)
             {
                 BuildTrail(UnityEngine.Object.Instantiate(trail.gameObject, equiped.transform, false).transform, RightPos + RightRot * AxeTrailBase, RightPos + RightRot * AxeTrailTip);
-                var borne = new GameObject("hammer trail");
-                borne.SetActive(false);
+                var trailHolder = new GameObject("hammer trail");
+                trailHolder.SetActive(false);
                 // Parented to the hammer mesh so it follows it into the left hand. Hands switches
                 // it on.
-                borne.transform.SetParent(secondMesh, false);
-                BuildTrail(UnityEngine.Object.Instantiate(trail.gameObject, borne.transform, false).transform, HammerTrailBase, HammerTrailTip);
+                trailHolder.transform.SetParent(secondMesh, false);
+                BuildTrail(UnityEngine.Object.Instantiate(trail.gameObject, trailHolder.transform, false).transform, HammerTrailBase, HammerTrailTip);
             }
             if (skin) UnityEngine.Object.DestroyImmediate(skin.gameObject);
             attach.gameObject.AddComponent<Hands>();
@@ -365,7 +365,7 @@ namespace BelvoTec
             }
             else if (coldSource)
             {
-                Plugin.Log.LogWarning($"Thrym's Pair: {IdolLike} has no '{MistName}'");
+                Plugin.Log.LogWarning($"Thrym's Pair: {ColdFrom} has no '{MistName}'");
             }
 
             var lamp = new GameObject("frost light");
@@ -374,11 +374,11 @@ namespace BelvoTec
             var light = lamp.AddComponent<Light>();
             light.type = LightType.Point;
             light.color = LightColor;
-            light.range = 3f;
-            light.intensity = 0.6f;
+            light.range = LightRange;
+            light.intensity = LightIntensity;
             light.shadows = LightShadows.None;
             var fade = lamp.AddComponent<Glow.Lamp>();
-            fade.Base = 0.6f;
+            fade.Base = LightIntensity;
         }
         private static readonly Color LightColor = new Color(0.48f, 0.80f, 1f);
         private const float LightIntensity = 0.6f, LightRange = 3f;
@@ -654,7 +654,7 @@ namespace BelvoTec
             {
                 var vis = player ? player.GetComponent<VisEquipment>() : null;
                 var hand = vis ? bit == HammerBit ? vis.m_leftHand : vis.m_rightHand : null;
-                return hand ? hand.position : player ? player.transform.position + Vector3.up * MaxTime : from;
+                return hand ? hand.position : player ? player.transform.position + Vector3.up * 1.2f : from;
             }
 
             private void Update()
@@ -792,11 +792,11 @@ namespace BelvoTec
                 hammer.localPosition = LeftPos;
                 hammer.localRotation = LeftRot;
                 hammer.localScale = Vector3.one;
-                var borne = hammer.Find("hammer trail");
-                if (borne)
+                var trailHolder = hammer.Find("hammer trail");
+                if (trailHolder)
                 {
-                    borne.gameObject.SetActive(true);
-                    hammerTrail = borne.GetComponentInChildren<MeleeWeaponTrail>(true);
+                    trailHolder.gameObject.SetActive(true);
+                    hammerTrail = trailHolder.GetComponentInChildren<MeleeWeaponTrail>(true);
                 }
                 axeTrails = GetComponentsInChildren<MeleeWeaponTrail>(true);
                 Held[vis] = this;
@@ -848,11 +848,11 @@ namespace BelvoTec
                     Time.time - t > PressWindow)
                     return;
                 pressedAt = t;
-                int out_ = Out(player);
-                if ((out_ & AxeBit) == 0) glideAxe = Copy(axe);
-                if ((out_ & HammerBit) == 0) glideHammer = Copy(hammer);
-                Show(axe, !glideAxe && (out_ & AxeBit) == 0);
-                Show(hammer, !glideHammer && (out_ & HammerBit) == 0);
+                int away = Out(player);
+                if ((away & AxeBit) == 0) glideAxe = Copy(axe);
+                if ((away & HammerBit) == 0) glideHammer = Copy(hammer);
+                Show(axe, !glideAxe && (away & AxeBit) == 0);
+                Show(hammer, !glideHammer && (away & HammerBit) == 0);
             }
 
             private static GameObject Copy(Transform model)
@@ -878,13 +878,13 @@ namespace BelvoTec
                 // The clip's normalized time is used only while it isn't ahead of the time since
                 // the press plus 0.05. Otherwise the press clock drives the glide.
                 bool followsClip = t >= 0f && t <= since + 0.05f;
-                float lift = followsClip ? t : since;
+                float clock = followsClip ? t : since;
                 // Starting an attack ends the glide at once, with k = 1.
                 bool cut = player.InAttack();
                 var hips = Hips(out _, out _);
-                glideAxe = Glide(glideAxe, axe, AxeBit, lift, cut, inHand ? DrawAxeAt : PutAxeAt,
+                glideAxe = Glide(glideAxe, axe, AxeBit, clock, cut, inHand ? DrawAxeAt : PutAxeAt,
                     hips, AxeOnHip, AxeOnHipRot, vis.m_rightHand, RightPos, RightRot);
-                glideHammer = Glide(glideHammer, hammer, HammerBit, lift, cut, inHand ? DrawHammerAt : PutHammerAt,
+                glideHammer = Glide(glideHammer, hammer, HammerBit, clock, cut, inHand ? DrawHammerAt : PutHammerAt,
                     hips, HammerOnHip, HammerOnHipRot, vis.m_leftHand, LeftPos, LeftRot);
                 if (!glideAxe && !glideHammer) pressedAt = -1f;
             }
@@ -937,23 +937,23 @@ namespace BelvoTec
             private void Update()
             {
                 if (player && Kept.ContainsKey(player) && !PairShown()) Release();
-                var out_ = Out(player);
+                var away = Out(player);
                 // The shown one, or its glide's copy while one is moving
-                Show(axe, !glideAxe && (out_ & AxeBit) == 0);
-                Show(hammer, !glideHammer && (out_ & HammerBit) == 0);
+                Show(axe, !glideAxe && (away & AxeBit) == 0);
+                Show(hammer, !glideHammer && (away & HammerBit) == 0);
                 // An axe that is away leaves no trail
-                if ((out_ & AxeBit) != 0)
+                if ((away & AxeBit) != 0)
                     foreach (var t in axeTrails)
                         if (t) t.Emit = false;
                 // The give-up check runs only on the thrower's client, where the ZDO can be
                 // written.
-                if (out_ == 0 || player != Player.m_localPlayer) return;
+                if (away == 0 || player != Player.m_localPlayer) return;
                 foreach (int bit in new[] { AxeBit, HammerBit })
                 {
                     // A weapon still marked away after 5 s is put back locally. The longest flight
                     // of 1.7 s plus the longest return of 1.2 s is 2.9 s, so this only acts when
                     // the return never arrives.
-                    if ((out_ & bit) != 0 && Time.time - awaySince[bit] > GiveUpAfter)
+                    if ((away & bit) != 0 && Time.time - awaySince[bit] > GiveUpAfter)
                     {
                         Plugin.Log.LogWarning($"[Thrym] the {(bit == HammerBit ? "hammer" : "axe")} was away over {GiveUpAfter:0} s; put back in the hand");
                         SetOut(player, Out(player) & ~bit);
@@ -1026,7 +1026,7 @@ namespace BelvoTec
                 (ShownRight(vis) == 0 && ShownRightBack(vis) == PairHash));
 
             private bool controllerKept;
-            private const float KeepAfterR = 0.5f;
+            private const float RedrawWindow = 0.5f;
 
             // Puts the old controller back once the pair is no longer the weapon
             private void Release()
@@ -1035,7 +1035,7 @@ namespace BelvoTec
                 // Within 0.5 s of a draw or sheathe press, the override stays on, so a quick
                 // redraw finds it still on the animator and reuses it. Update, or ReleaseLater once
                 // this component is gone, calls this again until the window passes.
-                if (Drawn.TryGetValue(player, out float t) && Time.time - t < KeepAfterR) return;
+                if (Drawn.TryGetValue(player, out float t) && Time.time - t < RedrawWindow) return;
                 Kept.Remove(player);
                 var animator = AnimatorOf(player);
                 if (!animator || !keep.Item2) return;
@@ -1049,12 +1049,12 @@ namespace BelvoTec
             // The hammer's trail stays off during the axe throw, the axe's during the hammer throw
             internal void Trails(bool on)
             {
-                bool hammerThrow = Playing(HammerThrowHash);
-                bool axeThrow = Playing(AxeThrowHash);
+                bool hammerThrowing = Playing(HammerThrowHash);
+                bool axeThrowing = Playing(AxeThrowHash);
                 // The hammer trail follows the game's switch except during the axe throw. The axe
                 // trails are only forced off, and otherwise keep what the game set.
-                if (hammerTrail) hammerTrail.Emit = on && !axeThrow;
-                if (hammerThrow)
+                if (hammerTrail) hammerTrail.Emit = on && !axeThrowing;
+                if (hammerThrowing)
                     foreach (var t in axeTrails)
                         if (t) t.Emit = false;
             }
@@ -1085,7 +1085,7 @@ namespace BelvoTec
             {
                 while (player && Kept.ContainsKey(player) && !PairShown())
                 {
-                    yield return new WaitForSeconds(KeepAfterR);
+                    yield return new WaitForSeconds(RedrawWindow);
                     Release();
                 }
             }
@@ -1111,7 +1111,7 @@ namespace BelvoTec
                 if (__instance != Player.m_localPlayer || axeThrow is null) return true;
                 var item = __instance.GetCurrentWeapon();
                 if (!Is(item)) return true;
-                int out_ = Out(__instance);
+                int away = Out(__instance);
                 Attack pick = null;
                 // Stays 3 for the primary attack and for the lunge, since both use the two
                 // weapons.
@@ -1130,7 +1130,7 @@ namespace BelvoTec
                 // Intent 3 covers both bits, so the primary chain and the lunge only start with
                 // both weapons in hand, and a throw only starts if its own weapon is home.
                 // Returning false with a false result cancels the attack.
-                if ((out_ & intent) != 0) { __result = false; return false; }
+                if ((away & intent) != 0) { __result = false; return false; }
                 // This writes over the item's shared secondary attack before the game reads it, so
                 // the secondary attack is always whichever one was picked last.
                 if (pick is not null) item.m_shared.m_secondaryAttack = pick;
