@@ -14,7 +14,7 @@ namespace BelvoTec
     internal static class EpicLootThrowable
     {
         /// <summary>
-        /// Epic Loot's plugin id.
+        /// Whether Epic Loot is loaded, found by its plugin id.
         /// </summary>
         private static bool EpicLoot => Chainloader.PluginInfos.ContainsKey("randyknapp.mods.epicloot");
 

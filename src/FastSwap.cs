@@ -197,7 +197,6 @@ namespace BelvoTec
 			}
 
 			List<Player.MinorActionData> queue = Queue(player);
-			string name = null;
 			if (queue is { Count: > 0 } && HandAction(queue[0]))
 			{
 				Player.MinorActionData data = queue[0];
@@ -212,7 +211,7 @@ namespace BelvoTec
 				}
 			}
 
-			name = ActionAnimation(player);
+			string name = ActionAnimation(player);
 			if (name != null)
 			{
 				Zanim(player)?.SetBool(name, false);

@@ -119,16 +119,16 @@ internal sealed class Recall : MonoBehaviour
 
     private static Skills.SkillType SkillOf(string prefab)
     {
-        GameObject gameObject = string.IsNullOrEmpty(prefab) || !ObjectDB.instance ? null : ObjectDB.instance.GetItemPrefab(prefab);
-        ItemDrop drop = gameObject ? gameObject.GetComponent<ItemDrop>() : null;
+        GameObject itemPrefab = string.IsNullOrEmpty(prefab) || !ObjectDB.instance ? null : ObjectDB.instance.GetItemPrefab(prefab);
+        ItemDrop drop = itemPrefab ? itemPrefab.GetComponent<ItemDrop>() : null;
         // Falls back to Spears when the prefab is unknown or ObjectDB is not ready.
         return drop?.m_itemData?.m_shared is { } shared ? shared.m_skillType : Skills.SkillType.Spears;
     }
 
     private static Hand HandOf(string prefab)
     {
-        GameObject gameObject = string.IsNullOrEmpty(prefab) || !ObjectDB.instance ? null : ObjectDB.instance.GetItemPrefab(prefab);
-        ItemDrop drop = gameObject ? gameObject.GetComponent<ItemDrop>() : null;
+        GameObject itemPrefab = string.IsNullOrEmpty(prefab) || !ObjectDB.instance ? null : ObjectDB.instance.GetItemPrefab(prefab);
+        ItemDrop drop = itemPrefab ? itemPrefab.GetComponent<ItemDrop>() : null;
         return drop?.m_itemData?.m_shared is { } shared ? HandOf(shared.m_itemType) : Hand.Right;
     }
 
@@ -175,8 +175,8 @@ internal sealed class Recall : MonoBehaviour
                 continue;
 
             // The higher the skill, the cheaper the call.
-            float skill = Plugin.RecallStamina.Value ? 15f * (1f - Mathf.Clamp01(player.GetSkillLevel(t.Skill) / 100f)) : 0f;
-            if (skill > 0f && !player.HaveStamina(skill))
+            float cost = Plugin.RecallStamina.Value ? 15f * (1f - Mathf.Clamp01(player.GetSkillLevel(t.Skill) / 100f)) : 0f;
+            if (cost > 0f && !player.HaveStamina(cost))
             {
                 // Flash only when nothing could be called.
                 if (called == 0)
@@ -186,8 +186,8 @@ internal sealed class Recall : MonoBehaviour
                 break;
             }
 
-            if (skill > 0f)
-                player.UseStamina(skill);
+            if (cost > 0f)
+                player.UseStamina(cost);
             t.Called = true;
             t.CalledAt = Time.time;
             called++;
@@ -252,10 +252,10 @@ internal sealed class Recall : MonoBehaviour
                         Trace($"{t.Name}: vanished in flight, flies back from where it was last seen");
                         Thrown slot = new() { Name = t.Name, Prefab = t.Prefab, Slot = t.Slot, Hand = t.Hand };
                         ItemDrop.ItemData carrying = t.FlyingItem;
-                        Vector3 were = t.Where;
+                        Vector3 there = t.Where;
                         Forget(index);
                         changed = true;
-                        ReturnFlight.Begin(player, carrying, slot, were);
+                        ReturnFlight.Begin(player, carrying, slot, there);
                     }
                     else if (t.Called)
                     {
@@ -954,7 +954,7 @@ internal sealed class Recall : MonoBehaviour
                     // Times the catch to the landing and blends back a little after it.
                     float until = Mathf.Max(0f, duration - time);
                     if (catchState != null)
-                        Recall.Catch.Send(player, catchState, Mathf.Max(0f, lead - until), until + 0.1f);
+                        Recall.Catch.Send(player, catchState, Mathf.Max(0f, lead - until), until + Catch.Hold);
                     else
                     {
                         Anim(player)?.SetTrigger("interact");
@@ -1096,23 +1096,23 @@ internal sealed class Recall : MonoBehaviour
 
                 struck.Add(target);
 
-                HitData hit2 = new();
-                hit2.m_damage = item.GetDamage();
+                HitData hitData = new();
+                hitData.m_damage = item.GetDamage();
                 // 75% of the weapon's damage, scaled by the random skill factor.
-                hit2.m_damage.Modify(ReturnDamage * player.GetRandomSkillFactor(item.m_shared.m_skillType));
+                hitData.m_damage.Modify(ReturnDamage * player.GetRandomSkillFactor(item.m_shared.m_skillType));
                 // A zero point means the collider overlapped at the start of the sweep. The
                 // target's centre is used then.
-                hit2.m_point = hit.point == Vector3.zero ? target.GetCenterPoint() : hit.point;
-                hit2.m_dir = delta / length;
-                hit2.m_pushForce = item.m_shared.m_attackForce * 0.5f;
-                hit2.m_skill = item.m_shared.m_skillType;
-                hit2.m_toolTier = (short)item.m_shared.m_toolTier;
-                hit2.m_hitType = HitData.HitType.PlayerHit;
-                hit2.m_ranged = true;
-                hit2.SetAttacker(player);
-                target.Damage(hit2);
+                hitData.m_point = hit.point == Vector3.zero ? target.GetCenterPoint() : hit.point;
+                hitData.m_dir = delta / length;
+                hitData.m_pushForce = item.m_shared.m_attackForce * 0.5f;
+                hitData.m_skill = item.m_shared.m_skillType;
+                hitData.m_toolTier = (short)item.m_shared.m_toolTier;
+                hitData.m_hitType = HitData.HitType.PlayerHit;
+                hitData.m_ranged = true;
+                hitData.SetAttacker(player);
+                target.Damage(hitData);
 
-                item.m_shared.m_hitEffect.Create(hit2.m_point, Quaternion.identity, null);
+                item.m_shared.m_hitEffect.Create(hitData.m_point, Quaternion.identity, null);
                 // Each hit raises the weapon's skill once.
                 player.RaiseSkill(item.m_shared.m_skillType, 1f);
             }
