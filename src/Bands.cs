@@ -36,7 +36,7 @@ internal static class Bands
 	private static readonly Dictionary<ZDOID, float> missingSince = new Dictionary<ZDOID, float>();
 
 	// The game's clock, which all band timers use.
-	internal static double Now => ZNet.instance ? (double)ZNet.instance.GetTimeSeconds() : 0;
+	internal static double Now => ZNet.instance ? ZNet.instance.GetTimeSeconds() : 0;
 
 	// Stored as tenths of a second.
 	private static void SetTime(ZDO zdo, int key, double seconds) => zdo.Set(key, (long)(seconds * 10));
@@ -46,8 +46,8 @@ internal static class Bands
 	/// </summary>
 	private static double GetTime(ZDO zdo, int key, double fallback)
 	{
-		long seconds = zdo.GetLong(key, -1L);
-		return seconds >= 0 ? seconds / 10.0 : fallback;
+		long tenths = zdo.GetLong(key, -1L);
+		return tenths >= 0 ? tenths / 10.0 : fallback;
 	}
 
 	// Which monsters make up each biome's band.

@@ -257,7 +257,7 @@ namespace BelvoTec
                 MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center,
                     "<color=#" + ColorUtility.ToHtmlStringRGB(Champions.Colors[(int)element]) + ">" + name + "</color> has noticed you");
             }
-            var sounds = 0;
+            var played = 0;
             BaseAI ai = c.GetBaseAI();
             if (ai != null)
             {
@@ -282,11 +282,11 @@ namespace BelvoTec
                     {
                         // 0.72 lowers the pitch to set the champion's voice apart from its kin.
                         s.SetPitchModifier(0.72f);
-                        s.SetVolumeModifier(1.5f / 1.5f * 1.5f);
+                        s.SetVolumeModifier(1.5f);
                     }
                     // The copy is removed after 12 seconds, which gives the sound time to finish.
                     Object.Destroy(sfx, 12f);
-                    sounds++;
+                    played++;
                 }
             }
             // The shake reaches as far as NoticeRange, 40 m.
@@ -547,12 +547,12 @@ namespace BelvoTec
             var pops = 0;
             if (look != null)
             {
-                var parent = copy.transform;
+                var root = copy.transform;
                 foreach (Transform t in copy.GetComponentsInChildren<Transform>(true))
                 {
                     // The root itself is never removed. A name in look.off removes every part with
                     // that name.
-                    if (t && t != parent && Array.IndexOf(look.off, t.name) >= 0)
+                    if (t && t != root && Array.IndexOf(look.off, t.name) >= 0)
                     {
                         Object.DestroyImmediate(t.gameObject);
                         parts++;
@@ -579,9 +579,9 @@ namespace BelvoTec
                 }
             }
             // shape-scaled systems scale locally instead, so a resize reaches their particles
-            foreach (ParticleSystem burst in copy.GetComponentsInChildren<ParticleSystem>(true))
+            foreach (ParticleSystem ps in copy.GetComponentsInChildren<ParticleSystem>(true))
             {
-                ParticleSystem.MainModule main = burst.main;
+                ParticleSystem.MainModule main = ps.main;
                 if (main.scalingMode == ParticleSystemScalingMode.Shape)
                 {
                     main.scalingMode = ParticleSystemScalingMode.Local;
@@ -663,7 +663,7 @@ namespace BelvoTec
                 // For example, Radius 6.3 over reach 4.2 gives k = 1.5. The nova opens at the
                 // champion's feet, k * lift above the ground.
                 var k = Radius / look.reach;
-                var parts = Scale(Instantiate(made, ground + Vector3.up * (k * look.lift), Quaternion.identity, transform), k);
+                Scale(Instantiate(made, ground + Vector3.up * (k * look.lift), Quaternion.identity, transform), k);
             }
 
             private void Update()

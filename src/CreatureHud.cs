@@ -46,23 +46,23 @@ namespace BelvoTec
         /// </summary>
         private static void ShowExtraStars(RectTransform group, int stars)
         {
-            // Copies made by an earlier call are skipped, so `first` ends as the last native icon
-            // and `second` as the one before it.
+            // Copies made by an earlier call are skipped, so `last` ends as the last native icon
+            // and `beforeLast` as the one before it.
             int natives = 0;
-            RectTransform first = null, second = null;
+            RectTransform last = null, beforeLast = null;
             foreach (RectTransform child in group)
             {
                 if (child.name.StartsWith("PotatoStar")) continue;
                 natives++;
-                second = first;
-                first = child;
+                beforeLast = last;
+                last = child;
             }
             // At least two native icons are needed to measure the spacing. Otherwise nothing is
             // added.
-            if (!first || !second) return;
+            if (!last || !beforeLast) return;
             // Native icons at x=0 and x=12 give a gap of 12, and each copy goes one gap past the
             // previous one.
-            Vector2 gap = first.anchoredPosition - second.anchoredPosition;
+            Vector2 gap = last.anchoredPosition - beforeLast.anchoredPosition;
             // The loop also runs on while earlier copies exist, so copies left from a higher count
             // get hidden.
             for (int i = natives; i < Mathf.Max(stars, natives) || group.Find("PotatoStar" + i); i++)
@@ -72,11 +72,11 @@ namespace BelvoTec
                 // than destroyed.
                 if (!star && i < stars)
                 {
-                    star = Object.Instantiate(first, group);
+                    star = Object.Instantiate(last, group);
                     star.name = "PotatoStar" + i;
                     // With 2 natives, PotatoStar2 sits one gap past the last native and
                     // PotatoStar3 sits two gaps past it.
-                    star.anchoredPosition = first.anchoredPosition + gap * (i - natives + 1);
+                    star.anchoredPosition = last.anchoredPosition + gap * (i - natives + 1);
                 }
                 if (star) star.gameObject.SetActive(i < stars);
             }

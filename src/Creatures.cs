@@ -166,10 +166,10 @@ namespace BelvoTec
                 // Only a creature without an affix yet gets one rolled.
                 if (zdo.GetInt(ModKey, 0) == 0)
                     Assign(c, RollModifier(c, stars - 1));
-                float roll, gold;
+                float first, next;
                 int max, behind;
                 // Only `max` is used here: the star cap for the creature's biome.
-                Chances(c, out roll, out gold, out max, out behind);
+                Chances(c, out first, out next, out max, out behind);
                 Champions.TryMake(c, max);
                 return;
             }
