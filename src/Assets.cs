@@ -37,17 +37,17 @@ internal static class Assets
 		{
 			vert[i] = new Vector3(br.ReadSingle(), br.ReadSingle(), br.ReadSingle());
 		}
-		for (int i2 = 0; i2 < vertices; i2++)
+		for (int i = 0; i < vertices; i++)
 		{
-			normal[i2] = new Vector3(br.ReadSingle(), br.ReadSingle(), br.ReadSingle());
+			normal[i] = new Vector3(br.ReadSingle(), br.ReadSingle(), br.ReadSingle());
 		}
-		for (int i3 = 0; i3 < vertices; i3++)
+		for (int i = 0; i < vertices; i++)
 		{
-			uv[i3] = new Vector2(br.ReadSingle(), br.ReadSingle());
+			uv[i] = new Vector2(br.ReadSingle(), br.ReadSingle());
 		}
-		for (int i4 = 0; i4 < indices; i4++)
+		for (int i = 0; i < indices; i++)
 		{
-			triangles[i4] = br.ReadInt32();
+			triangles[i] = br.ReadInt32();
 		}
 		Mesh mesh = new Mesh
 		{

@@ -23,9 +23,9 @@ namespace BelvoTec
         internal static float Factor(ItemDrop.ItemData item, int quality)
         {
             // Unknown items, null items and items without shared data get 1.
-            return item?.m_shared == null || !Factors.TryGetValue(item.m_shared.m_name, out var factor)
+            return item?.m_shared == null || !Factors.TryGetValue(item.m_shared.m_name, out var factors)
                 ? 1f
-                : factor[Mathf.Clamp(quality, 0, factor.Length - 1)];
+                : factors[Mathf.Clamp(quality, 0, factors.Length - 1)];
         }
 
         [HarmonyPatch(typeof(ItemDrop.ItemData), "GetDamage", new[] {typeof(int), typeof(float)})]

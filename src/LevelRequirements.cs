@@ -62,16 +62,16 @@ namespace BelvoTec
       // Without an ObjectDB nothing is applied, but the rules stay in their lists.
       if (!db)
         return;
-      foreach (var l in laters)
+      foreach (var rule in laters)
       {
         try
         {
-          var recipe = db.m_recipes.Find((Recipe r) => r && r.m_item && r.m_item.name == l.Item);
-          var res = db.GetItemPrefab(l.Resource)?.GetComponent<ItemDrop>();
+          var recipe = db.m_recipes.Find((Recipe r) => r && r.m_item && r.m_item.name == rule.Item);
+          var res = db.GetItemPrefab(rule.Resource)?.GetComponent<ItemDrop>();
           if (!recipe || !res)
           {
-            Plugin.Log.LogWarning($"{l.Item}: no recipe or no {l.Resource} in this game, "
-              + $"so no level {l.From} material");
+            Plugin.Log.LogWarning($"{rule.Item}: no recipe or no {rule.Resource} in this game, "
+              + $"so no level {rule.From} material");
             continue;
           }
           // If Apply runs again, this keeps the same material from being added a second time.
@@ -79,32 +79,32 @@ namespace BelvoTec
             continue;
           var req = new Piece.Requirement
           {
-            m_resItem = res, m_amount = 0, m_amountPerLevel = l.PerLevel, m_recover = true,
+            m_resItem = res, m_amount = 0, m_amountPerLevel = rule.PerLevel, m_recover = true,
           };
-          made[req] = l;
+          made[req] = rule;
           recipe.m_resources = new List<Piece.Requirement>(recipe.m_resources) { req }.ToArray();
         }
         catch (Exception e)
         {
-          Plugin.Log.LogWarning($"{l.Item}: the level {l.From} material {l.Resource} couldn't be added: {e.Message}");
+          Plugin.Log.LogWarning($"{rule.Item}: the level {rule.From} material {rule.Resource} couldn't be added: {e.Message}");
         }
       }
-      foreach (var i in idols)
+      foreach (var need in idols)
       {
         try
         {
-          var recipe = db.m_recipes.Find((Recipe r) => r && r.m_item && r.m_item.name == i.Item);
+          var recipe = db.m_recipes.Find((Recipe r) => r && r.m_item && r.m_item.name == need.Item);
           // An existing upgrade resource stops this, so a second run never adds a second idol.
           if (!recipe || Array.Exists(recipe.m_resources, (Piece.Requirement r) => r.m_upgraderResource))
             continue;
-          var idol = db.GetItemPrefab(i.Idol)?.GetComponent<ItemDrop>();
+          var idol = db.GetItemPrefab(need.Idol)?.GetComponent<ItemDrop>();
           if (!idol)
           {
-            Plugin.Log.LogInfo($"No battle idol {i.Idol} in this game: "
-              + $"{i.Item} upgrades without one.");
+            Plugin.Log.LogInfo($"No battle idol {need.Idol} in this game: "
+              + $"{need.Item} upgrades without one.");
             continue;
           }
-          var like = db.m_recipes.Find((Recipe r) => r && r.m_item && r.m_item.name == i.LikeRecipeOf);
+          var like = db.m_recipes.Find((Recipe r) => r && r.m_item && r.m_item.name == need.LikeRecipeOf);
           // If the other weapon has no recipe or no idol, the idol costs 1, adds nothing per level
           // and isn't recovered.
           var vanilla = like ? Array.Find(like.m_resources, (Piece.Requirement r) => r.m_upgraderResource) : null;
@@ -117,13 +117,13 @@ namespace BelvoTec
               m_recover = vanilla != null && vanilla.m_recover, m_upgraderResource = true,
             },
           }.ToArray();
-          Plugin.Log.LogInfo($"{i.Item}: battle idol {i.Idol} x{vanilla?.m_amount ?? 1} "
+          Plugin.Log.LogInfo($"{need.Item}: battle idol {need.Idol} x{vanilla?.m_amount ?? 1} "
             + $"(+{vanilla?.m_amountPerLevel ?? 0} a level, "
-            + $"{(vanilla != null ? "as " + i.LikeRecipeOf : "no " + i.LikeRecipeOf + " recipe to copy")}).");
+            + $"{(vanilla != null ? "as " + need.LikeRecipeOf : "no " + need.LikeRecipeOf + " recipe to copy")}).");
         }
         catch (Exception e)
         {
-          Plugin.Log.LogWarning($"{i.Item}: the battle idol couldn't be added: {e.Message}");
+          Plugin.Log.LogWarning($"{need.Item}: the battle idol couldn't be added: {e.Message}");
         }
       }
     }
@@ -135,11 +135,11 @@ namespace BelvoTec
       {
         // This postfix runs for every requirement in the game, so the empty check keeps the common
         // case cheap. Only requirements this class created get a new amount.
-        if (made.Count == 0 || !made.TryGetValue(__instance, out var l))
+        if (made.Count == 0 || !made.TryGetValue(__instance, out var rule))
           return;
         // Example with From 3 and PerLevel 2: level 2 needs 0, level 3 needs 2, and level 5 needs
         // (5 - 3 + 1) * 2 = 6.
-        __result = qualityLevel < l.From ? 0 : (qualityLevel - l.From + 1) * l.PerLevel;
+        __result = qualityLevel < rule.From ? 0 : (qualityLevel - rule.From + 1) * rule.PerLevel;
       }
     }
   }

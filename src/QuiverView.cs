@@ -110,11 +110,10 @@ namespace BelvoTec
         private void ApplyDye(ZDO zdo)
         {
             if (!shown) return;
-            string text = zdo.GetString(DyeKey, "");
-            string e = DyeEntry(text, shown.name);
-            if (e == shownDye) return;
-            shownDye = e;
-            DyePlace(e, out var move, out var turn);
+            string entry = DyeEntry(zdo.GetString(DyeKey, ""), shown.name);
+            if (entry == shownDye) return;
+            shownDye = entry;
+            DyePlace(entry, out var move, out var turn);
             shown.transform.localPosition = builtPos + move;
             // The dye turn is put on top of the built turn, in the hold bone's space.
             shown.transform.localRotation = turn * builtTurn;
@@ -129,13 +128,13 @@ namespace BelvoTec
             var ammo = player.GetAmmoItem();
             ItemDrop.ItemData loaded = Quivers.IsArrow(ammo) ? ammo : null;
             int count = 0;
-            foreach (var i in player.GetInventory().GetAllItems())
+            foreach (var item in player.GetInventory().GetAllItems())
             {
-                if (!Quivers.IsArrow(i)) continue;
+                if (!Quivers.IsArrow(item)) continue;
                 // Falls back to the first arrow stack when the loaded ammo is not an arrow. Every
                 // stack of the same item is counted.
-                loaded = loaded ?? i;
-                if (i.m_shared.m_name == loaded.m_shared.m_name) count += i.m_stack;
+                loaded = loaded ?? item;
+                if (item.m_shared.m_name == loaded.m_shared.m_name) count += item.m_stack;
             }
             // The arrow is shared as the hash of its drop prefab name, which Shape looks up again.
             // 0 means none.
@@ -212,18 +211,18 @@ namespace BelvoTec
             }
             else
             {
-                top = nearAt + new Vector3(0.18f, MostIn, 0.04f);
+                top = nearAt + new Vector3(0.18f, 0.08f, 0.04f);
                 tilt = Quaternion.Euler(24f, 0f, 0f);
             }
             float yaw = place == QuiverPlace.Back ? 180f : 90f;
             Quaternion face = Quaternion.Euler(0f, yaw - t.Face, 0f);
             // With size 1.25 the quiver is 0.75 long.
-            float length = 0.6f * size;
+            float length = Quivers.ModelHeight * size;
             Bounds bounds = t.Mesh.bounds;
             Vector3 bottom = top - tilt * Vector3.up * length;
             Vector3 push = place == QuiverPlace.Back ? Vector3.back : Vector3.right;
             float radius = Mathf.Max(bounds.extents.x, bounds.extents.z) * size;
-            float hang = place == 0 ? 0.6f : 0f;
+            float hang = place == QuiverPlace.Hip ? 0.6f : 0f;
             float shift = Fit(vis, body, binds, rootInv, bottom, tilt * Vector3.up, length, radius, hang, ref push, out float swing);
             bottom += push * shift;
             top += push * shift;
@@ -395,10 +394,10 @@ namespace BelvoTec
                 {
                     if (!filter.sharedMesh || filter.GetComponentInParent<ParticleSystem>()) continue;
                     Matrix4x4 toLocal = toSource * filter.transform.localToWorldMatrix;
-                    Bounds mesh = filter.sharedMesh.bounds;
+                    Bounds meshBounds = filter.sharedMesh.bounds;
                     for (int corner = 0; corner < 8; corner++)
                     {
-                        Vector3 at = mesh.center + Vector3.Scale(mesh.extents, new Vector3((corner & 1) == 0 ? -1 : 1, (corner & 2) == 0 ? -1 : 1, (corner & 4) == 0 ? -1 : 1));
+                        Vector3 at = meshBounds.center + Vector3.Scale(meshBounds.extents, new Vector3((corner & 1) == 0 ? -1 : 1, (corner & 2) == 0 ? -1 : 1, (corner & 4) == 0 ? -1 : 1));
                         Vector3 p = toLocal.MultiplyPoint3x4(at);
                         // The bounds start at the first corner, so the origin is not taken in
                         // unless a corner is there.
@@ -424,7 +423,7 @@ namespace BelvoTec
         private static void AddArrows(Transform root, Bounds quiver, int hash, int count, int layer)
         {
             if (!Shape(hash, out var shape) || shape.Length <= 0f) return;
-            float height = 0.6f;
+            float height = Quivers.ModelHeight;
             // With a shape 0.5 long the scale is 1.3 * 0.6 / 0.5 = 1.56. The height is not scaled
             // by size because the root already carries it.
             float scale = ArrowLength * height / shape.Length;

@@ -276,24 +276,24 @@ namespace BelvoTec
 
             // The box's axes are the model's, turned: a lying quiver must not leave its body in the hand.
             Bounds b = tier.Mesh.bounds;
-            var col2 = prefab.AddComponent<BoxCollider>();
+            var box = prefab.AddComponent<BoxCollider>();
             // A mesh centred at (0, 0.3, 0) puts the box's centre at (-0.3, 0, 0). Its size swaps
             // x and y the same way.
-            col2.center = new Vector3(-b.center.y, b.center.x, b.center.z);
-            col2.size   = new Vector3(b.size.y, b.size.x, b.size.z);
+            box.center = new Vector3(-b.center.y, b.center.x, b.center.z);
+            box.size   = new Vector3(b.size.y, b.size.x, b.size.z);
 
-            var item   = prefab.GetComponent<ItemDrop>().m_itemData.m_shared;
-            item.m_name        = "$item_potato_quiver_" + tier.Key;
-            item.m_description = "$item_potato_quiver_" + tier.Key + "_description";
+            var shared = prefab.GetComponent<ItemDrop>().m_itemData.m_shared;
+            shared.m_name        = "$item_potato_quiver_" + tier.Key;
+            shared.m_description = "$item_potato_quiver_" + tier.Key + "_description";
             // Misc, so the game never equips the quiver itself. Wearing it goes through the quiver
             // slot (UseToWear).
-            item.m_itemType    = ItemDrop.ItemData.ItemType.Misc;
-            item.m_maxStackSize = 1;
-            item.m_maxQuality   = 1;
+            shared.m_itemType    = ItemDrop.ItemData.ItemType.Misc;
+            shared.m_maxStackSize = 1;
+            shared.m_maxQuality   = 1;
             // 1 for the Hunter's Quiver (Index 0), up to 2.75 for the Frost Quiver (Index 7).
-            item.m_weight       = 1f + 0.25f * tier.Index;
-            item.m_value        = 0;
-            item.m_teleportable = true;          // it's gear: it rides the moving boxes with it
+            shared.m_weight       = 1f + 0.25f * tier.Index;
+            shared.m_value        = 0;
+            shared.m_teleportable = true;          // it's gear: it rides the moving boxes with it
 
             var icon = Assets.LoadTexture(tier.Prefab + "_icon.png", false);
             // Without an icon file the clone's own icons stay.
@@ -301,7 +301,7 @@ namespace BelvoTec
             {
                 icon.filterMode = FilterMode.Bilinear;
                 // Cut from the whole texture, with its pivot at the centre.
-                item.m_icons = new[] { Sprite.Create(icon, new Rect(0, 0, icon.width, icon.height), new Vector2(0.5f, 0.5f)) };
+                shared.m_icons = new[] { Sprite.Create(icon, new Rect(0, 0, icon.width, icon.height), new Vector2(0.5f, 0.5f)) };
             }
         }
 
